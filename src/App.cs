@@ -1,0 +1,238 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using MinecraftServerManager.Models;
+using MinecraftServerManager.Services;
+
+namespace MinecraftServerManager
+{
+    /// <summary>
+    /// 程序入口：目录、设置与各服务的创建和连接。
+    /// A static class, not an Application subclass, so the services that read its directories also
+    /// load where WPF is absent; Main does the window part around StartServices.
+    /// </summary>
+    public static class App
+    {
+        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
+        private static readonly object ServerLogLock = new object();
+        private static string _runningPack;
+        private static string _monitoredPack;
+
+        public static string AppDirectory => AppDomain.CurrentDomain.BaseDirectory;
+        public static string ConfigDirectory => Path.Combine(AppDirectory, "config");
+        public static string LogsDirectory => Path.Combine(AppDirectory, "Logs");
+        public static string SettingsPath => Path.Combine(ConfigDirectory, "settings.json");
+
+        public static SettingsModel Settings { get; private set; }
+        public static ServerProcessService Server { get; private set; }
+        public static PlayerTrackerService Tracker { get; private set; }
+        public static PlayerProfileService Profiles { get; private set; }
+        public static DiagnosticService Diagnostics { get; private set; }
+        public static EmailAlertService Mail { get; private set; }
+        public static LogMonitorService LogMonitor { get; private set; }
+        public static DailyAnalysisService Reports { get; private set; }
+        public static BackupService Backup { get; private set; }
+        public static TimedCommandService TimedCommands { get; private set; }
+        public static MemoryGuardService MemoryGuard { get; private set; }
+        public static BanlistService Banlist { get; private set; }
+        public static WhitelistService Whitelist { get; private set; }
+        public static ModManagerService Mods { get; private set; }
+        public static AIServerConfigService AIConfig { get; private set; }
+
+        [STAThread]
+        public static void Main()
+        {
+            var app = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown };
+            Directory.CreateDirectory(ConfigDirectory);
+            if (!File.Exists(SettingsPath))
+            {
+                var firstRunSettings = new SettingsModel();
+                if (new Views.FirstRunWindow(firstRunSettings).ShowDialog() == true)
+                    firstRunSettings.Save(SettingsPath);
+            }
+            StartServices();
+
+            var mainWindow = new MainWindow();
+            var updater = new UpdateServerService(Server, Backup, msg => Logger.Info(msg), mainWindow);
+            mainWindow.Updater = updater;
+            updater.StartAutoCheck();
+            app.ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
+            app.Exit += (s, e) => { updater.Dispose(); StopServices(); };
+            app.Run(mainWindow);
+        }
+
+        /// <summary>
+        /// Creates and joins every service that needs no window.
+        /// </summary>
+        public static void StartServices()
+        {
+            Directory.CreateDirectory(ConfigDirectory);
+            Directory.CreateDirectory(LogsDirectory);
+            Settings = SettingsModel.Load(SettingsPath);
+
+            Server = new ServerProcessService();
+            Tracker = new PlayerTrackerService();
+            Profiles = new PlayerProfileService(Tracker);
+            Server.OnOutputReceived += OnServerOutput;
+
+            Diagnostics = new DiagnosticService();
+            Mail = new EmailAlertService();
+            LogMonitor = new LogMonitorService(Diagnostics, Mail);
+            Reports = new DailyAnalysisService(Diagnostics, Mail);
+
+            Backup = new BackupService(Server);
+            TimedCommands = new TimedCommandService(Server, null, () => _ = RestartServer());
+            MemoryGuard = new MemoryGuardService(Server);
+
+            Banlist = new BanlistService();
+            Banlist.SetCallbacks(() => Server.IsRunning, SendIfRunning, msg => Logger.Info(msg.TrimEnd()));
+            Server.OnServerStarted += Banlist.ProcessPendingUnbans;
+
+            Whitelist = new WhitelistService();
+            Mods = new ModManagerService();
+            AIConfig = new AIServerConfigService();
+
+            ApplySettings();
+            Backup.Start();
+            Logger.Info("服务已启动");
+        }
+
+        /// <summary>
+        /// Hands the loaded settings to the services that read them; used at start and after a save.
+        /// </summary>
+        private static void ApplySettings()
+        {
+            Mail.Initialize(Settings.EmailConfig);
+            LogMonitor.SetPatrolConfig(Settings.AIConfig.PatrolIntervalMinutes, Settings.AIConfig.ErrorThreshold);
+            Reports.LoadConfig(Settings.DailyReport.Enabled, Settings.DailyReport.IntervalHours,
+                Settings.DailyReport.IncludeServerLogs, Settings.DailyReport.IncludeSoftwareLogs);
+            Reports.Start();
+            TimedCommands.LoadTasks(Settings.TimedCommands);
+        }
+
+        /// <summary>
+        /// Stops the server and releases every service; StartServices may be called again after it.
+        /// </summary>
+        public static void StopServices()
+        {
+            try { Task.Run(() => StopServer()).Wait(); } catch (Exception ex) { Logger.Error(ex, "停止服务器失败"); }
+            Backup.Dispose();
+            TimedCommands.Dispose();
+            MemoryGuard.Dispose();
+            LogMonitor.Dispose();
+            Reports.Dispose();
+            Diagnostics.Dispose();
+            Mail.Dispose();
+            AIConfig.Dispose();
+            _monitoredPack = null;
+            Logger.Info("服务已停止");
+        }
+
+        private static bool SendIfRunning(string command)
+        {
+            if (!Server.IsRunning) return false;
+            Server.SendCommand(command);
+            return true;
+        }
+
+        private static void OnServerOutput(string line)
+        {
+            Tracker.ProcessLogLine(line);
+            // The file LogMonitorService watches: Logs/server/<pack>/<date>.log.
+            try
+            {
+                var dir = Path.Combine(LogsDirectory, "server", _runningPack);
+                lock (ServerLogLock)
+                {
+                    Directory.CreateDirectory(dir);
+                    File.AppendAllText(Path.Combine(dir, DateTime.Now.ToString("yyyy-MM-dd") + ".log"), line + Environment.NewLine);
+                }
+            }
+            catch (Exception ex) { Logger.Error(ex, "写入服务器日志失败"); }
+        }
+
+        public static List<string> GetModpackNames()
+        {
+            var gameDir = Path.Combine(AppDirectory, "Game");
+            if (!Directory.Exists(gameDir)) return new List<string>();
+            return Directory.GetDirectories(gameDir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+        }
+
+        /// <summary>
+        /// The running pack, else the default pack, else the first folder under Game.
+        /// </summary>
+        public static string CurrentPack
+        {
+            get
+            {
+                if (Server.IsRunning && _runningPack != null) return _runningPack;
+                if (!string.IsNullOrEmpty(Settings.General.DefaultModpack)) return Settings.General.DefaultModpack;
+                return GetModpackNames().FirstOrDefault();
+            }
+        }
+
+        public static SettingsModel.ModpackConfig GetModpackConfig(string pack)
+        {
+            if (!Settings.ModpackConfigs.TryGetValue(pack, out var config))
+                Settings.ModpackConfigs[pack] = config = new SettingsModel.ModpackConfig();
+            return config;
+        }
+
+        /// <summary>
+        /// 启动整合包：the one path used by the main window, the timed restart, the Mod dialog and the
+        /// web panel.
+        /// </summary>
+        public static async Task StartServer(string pack)
+        {
+            var config = GetModpackConfig(pack);
+            config.LastStarted = DateTime.Now;
+            Settings.Save(SettingsPath);
+            if (_monitoredPack != pack)
+            {
+                LogMonitor.StartMonitoring(pack);
+                _monitoredPack = pack;
+            }
+            _runningPack = pack;
+            await Server.StartServer(pack, config.JavaVersion, config.JvmArgs);
+            MemoryGuard.Start(GetMaxMemoryGB(config.JvmArgs));
+        }
+
+        public static async Task StopServer()
+        {
+            await Server.StopServer();
+            Tracker.ClearOnlinePlayers();
+            MemoryGuard.Stop();
+        }
+
+        public static async Task RestartServer()
+        {
+            var pack = CurrentPack;
+            try
+            {
+                await StopServer();
+                await StartServer(pack);
+            }
+            catch (Exception ex) { Logger.Error(ex, "重启服务器失败"); }
+        }
+
+        /// <summary>
+        /// The -Xmx of the JVM args in GB ("-Xmx4G" gives 4, "-Xmx512M" gives 0.5); 8 when there is none.
+        /// </summary>
+        private static double GetMaxMemoryGB(string jvmArgs)
+        {
+            var match = Regex.Match(jvmArgs ?? "", @"-Xmx(\d+)([kKmMgG]?)");
+            if (!match.Success) return 8.0;
+            double value = double.Parse(match.Groups[1].Value);
+            switch (match.Groups[2].Value.ToLower())
+            {
+                case "g": return value;
+                case "m": return value / 1024;
+                case "k": return value / (1024 * 1024);
+                default: return value / (1024 * 1024 * 1024);
+            }
+        }
+    }
+}
