@@ -27,6 +27,7 @@ namespace MinecraftServerManager.Services
             System.IO.Directory.CreateDirectory(_profilesRoot);
 
             LoadAllProfiles();
+            playerTracker.PlayerProfileUpdated += (name, ip) => GetOrCreateProfile(name, ip);
         }
 
         public PlayerProfile GetOrCreateProfile(string playerName, string ip)

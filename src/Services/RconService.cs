@@ -239,6 +239,7 @@ namespace MinecraftServerManager.Services
                     }
                 }
 
+                await _stream.ReadAsync(new byte[2], 0, 2);
                 return new RconResponse { RequestId = requestId, Type = type, Body = "" };
             }
             catch (Exception ex)

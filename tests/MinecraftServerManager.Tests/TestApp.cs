@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using MinecraftServerManager.Models;
 using Xunit;
 
@@ -29,6 +33,55 @@ namespace MinecraftServerManager.Tests
             if (_started) App.StopServices();
             App.StartServices();
             _started = true;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Lays out a stand-in pack with stubs/minecraft-server/layout.sh (free game and RCON ports,
+        /// RCON password "standin-rcon") after clearing what an earlier test left of it.
+        /// </summary>
+        public static (int GamePort, int RconPort) LayOutPack(string pack, string jvmArgs = "-Xmx256M")
+        {
+            Dir("Game", pack);
+            Dir("Logs", "server", pack);
+            Dir("Backup-world", pack);
+            int gamePort = FreePort(), rconPort = FreePort();
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            var psi = new ProcessStartInfo("bash", $"\"{Path.Combine(root, "stubs", "minecraft-server", "layout.sh")}\" \"{App.AppDirectory}\" {pack} {gamePort} {rconPort}") { UseShellExecute = false };
+            using (var process = Process.Start(psi))
+            {
+                process.WaitForExit();
+                if (process.ExitCode != 0) throw new Exception("layout.sh failed");
+            }
+            App.GetModpackConfig(pack).JvmArgs = jvmArgs;
+            return (gamePort, rconPort);
+        }
+
+        /// <summary>The server output as App writes it for LogMonitorService.</summary>
+        public static string ServerLog(string pack)
+        {
+            var path = Path.Combine(App.LogsDirectory, "server", pack, DateTime.Now.ToString("yyyy-MM-dd") + ".log");
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(stream).ReadToEnd();
+        }
+
+        public static void WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end) throw new TimeoutException("condition not met in " + seconds + "s");
+                Thread.Sleep(200);
+            }
         }
 
         public static string Dir(params string[] parts)
