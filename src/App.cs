@@ -96,7 +96,6 @@ namespace MinecraftServerManager
             AIConfig = new AIServerConfigService();
 
             ApplySettings();
-            Backup.Start();
             Logger.Info("服务已启动");
         }
 
@@ -111,6 +110,8 @@ namespace MinecraftServerManager
                 Settings.DailyReport.IncludeServerLogs, Settings.DailyReport.IncludeSoftwareLogs);
             Reports.Start();
             TimedCommands.LoadTasks(Settings.TimedCommands);
+            Backup.LoadConfig(Settings.BackupConfig.IntervalMinutes, Settings.BackupConfig.MaxBackups);
+            Backup.Start();
         }
 
         /// <summary>

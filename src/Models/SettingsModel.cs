@@ -86,6 +86,7 @@ namespace MinecraftServerManager.Models
         public JavaEnvironmentConfig EnvironmentConfig { get; set; } = new JavaEnvironmentConfig();
         public AIConfigSettings AIConfig { get; set; } = new AIConfigSettings();
         public DailyReportSettings DailyReport { get; set; } = new DailyReportSettings();
+        public BackupConfigSettings BackupConfig { get; set; } = new BackupConfigSettings();
         /// <summary>
         /// Keyed per server profile; entries are only added by code outside this model.
         /// </summary>
@@ -183,6 +184,12 @@ namespace MinecraftServerManager.Models
             public int IntervalHours { get; set; } = 6;
             public bool IncludeServerLogs { get; set; } = true;
             public bool IncludeSoftwareLogs { get; set; } = true;
+        }
+
+        public class BackupConfigSettings
+        {
+            public int IntervalMinutes { get; set; } = 60;
+            public int MaxBackups { get; set; } = 50;
         }
 
         public class ModpackConfig

@@ -61,6 +61,19 @@ namespace MinecraftServerManager.Views
                 this.ReportIntervalBox.Text = (((this._settings.DailyReport.IntervalHours > 0) 
                                 ? this._settings.DailyReport.IntervalHours : 6)).ToString();
             }
+            foreach (var minutes in new[] { 30, 60, 120, 360, 720, 1440 }) {
+                this.BackupIntervalCombo.Items.Add(minutes);
+            }
+            if ((this._settings.BackupConfig != null)) {
+                int interval = ((this._settings.BackupConfig.IntervalMinutes > 0) 
+                                ? this._settings.BackupConfig.IntervalMinutes : 60);
+                if (!this.BackupIntervalCombo.Items.Contains(interval)) {
+                    this.BackupIntervalCombo.Items.Add(interval);
+                }
+                this.BackupIntervalCombo.SelectedItem = interval;
+                this.MaxBackupBox.Text = (((this._settings.BackupConfig.MaxBackups > 0) 
+                                ? this._settings.BackupConfig.MaxBackups : 50)).ToString();
+            }
             if ((this._settings.LogConfig != null)) {
                 this.CrashLinesBox.Text = this._settings.LogConfig.CrashLines.ToString();
                 this.AlertQuietBox.Text = this._settings.LogConfig.AlertQuietMinutes.ToString();
@@ -99,7 +112,7 @@ namespace MinecraftServerManager.Views
             this._settings.EmailConfig.SenderEmail = this.SenderEmailBox.Text.Trim();
             int port;
             // A failed parse leaves the value at 0, which the next line turns into the default
-            // 465; the same pattern gives 6, 30, 5, 30 and 100 below.
+            // 465; the same pattern gives 6, 30, 5, 30, 100, 60 and 50 below.
             int.TryParse(this.SmtpPortBox.Text.Trim(), out port);
             this._settings.EmailConfig.SmtpPort = ((port > 0) 
                         ? port : 465);
@@ -161,7 +174,18 @@ namespace MinecraftServerManager.Views
             int.TryParse(this.MaxFileSizeBox.Text.Trim(), out maxSize);
             this._settings.LogConfig.MaxFileSizeMB = ((maxSize > 0) 
                         ? maxSize : 100);
-            // 保存更新检查设置到 update_config.json
+            if ((this._settings.BackupConfig == null)) {
+                this._settings.BackupConfig = new SettingsModel.BackupConfigSettings();
+            }
+            int backupInterval;
+            int.TryParse(Convert.ToString(this.BackupIntervalCombo.SelectedItem), out backupInterval);
+            this._settings.BackupConfig.IntervalMinutes = ((backupInterval > 0) 
+                        ? backupInterval : 60);
+            int maxBackups;
+            int.TryParse(this.MaxBackupBox.Text.Trim(), out maxBackups);
+            this._settings.BackupConfig.MaxBackups = ((maxBackups > 0) 
+                        ? maxBackups : 50);
+            // 保存更新检查设置到 steup.json（UpdateServerService 读取的文件）
             localChecked = this.UpdateEnableBox.IsChecked;
             // The update file is written only when checking is enabled and a server is given;
             // otherwise the existing file is left untouched.
@@ -170,17 +194,12 @@ namespace MinecraftServerManager.Views
                 string serverUrl = this.UpdateServerBox.Text.Trim();
                 // 移除协议前缀如果有
                 serverUrl = serverUrl.Replace("http://", "").Replace("https://", "").TrimEnd('/');
-                bool useHttps = this.HttpsRadio.IsChecked == true;
-                string fullUrl = (useHttps ? "https://" : "http://") + serverUrl + "/update.xml";
-                var updateConfig = new
-                {
-                    updateServerUrl = fullUrl,
-                    enabled = true
-                };
-                string appDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update_config.json");
-                string json = Newtonsoft.Json.JsonConvert.SerializeObject(updateConfig, Newtonsoft.Json.Formatting.Indented);
-                // Overwrites the whole file, so only the URL and the enabled flag survive.
-                System.IO.File.WriteAllText(appDir, json);
+                // Saved into the loaded config, so the other fields of steup.json are kept.
+                var updateConfig = MinecraftServerManager.Services.UpdateServerService.LoadConfigStatic();
+                updateConfig.Enabled = true;
+                updateConfig.UpdateServerUrl = serverUrl;
+                updateConfig.UseHttps = this.HttpsRadio.IsChecked == true;
+                MinecraftServerManager.Services.UpdateServerService.SaveConfigStatic(updateConfig);
             }
             this.Saved = true;
             // Setting DialogResult closes a modal dialog by itself; this window must be shown with

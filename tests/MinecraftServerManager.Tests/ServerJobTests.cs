@@ -137,6 +137,22 @@ namespace MinecraftServerManager.Tests
         }
 
         [Fact]
+        public async Task Backup_SavedMaxBackupsReachesBackupService_PruningKeepsNewest()
+        {
+            TestApp.Start(s => s.BackupConfig.MaxBackups = 1);
+            TestApp.Dir("Backup-world", "saved");
+            Directory.CreateDirectory(Path.Combine(TestApp.Dir("Game", "saved"), "world"));
+            File.WriteAllText(Path.Combine(App.AppDirectory, "Game", "saved", "world", "level.dat"), "level");
+
+            await App.Backup.PerformBackup();
+            var first = App.Backup.GetBackupList("saved").Single();
+            await Task.Delay(1100);
+            await App.Backup.PerformBackup();
+            var kept = App.Backup.GetBackupList("saved").Single();
+            Assert.NotEqual(first, kept);
+        }
+
+        [Fact]
         public async Task TimedCommands_CommandReachesServer_RestartTaskRestarts()
         {
             TestApp.Start();
