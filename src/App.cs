@@ -41,6 +41,7 @@ namespace MinecraftServerManager
         public static WhitelistService Whitelist { get; private set; }
         public static ModManagerService Mods { get; private set; }
         public static AIServerConfigService AIConfig { get; private set; }
+        public static WebServerService Web { get; private set; }
 
         [STAThread]
         public static void Main()
@@ -96,7 +97,98 @@ namespace MinecraftServerManager
             AIConfig = new AIServerConfigService();
 
             ApplySettings();
+            StartWebPanel();
             Logger.Info("服务已启动");
+        }
+
+        /// <summary>
+        /// The web management panel on WebConfig.Port, for the devices listed in adminuser/admin.json.
+        /// </summary>
+        private static void StartWebPanel()
+        {
+            Web = new WebServerService(Settings.WebConfig.Port, DeviceAuthService.LoadDeviceList(), msg => Logger.Info(msg));
+            if (Settings.Network.IsPublicMode)
+                Web.PublicIpOrDomain = string.IsNullOrEmpty(Settings.Network.Domain) ? Settings.Network.PublicIP : Settings.Network.Domain;
+            Web.IsServerRunningFunc = () => Server.IsRunning;
+            Web.GetMemoryUsageFunc = () => $"{Server.PrivateMemoryMB:F0} MB";
+            Web.GetUptimeFunc = () =>
+            {
+                if (!Server.IsRunning) return "0";
+                var uptime = DateTime.Now - Server.StartTime;
+                return $"{uptime.Days}天 {uptime.Hours}时 {uptime.Minutes}分 {uptime.Seconds}秒";
+            };
+            Web.GetOnlinePlayersFunc = Tracker.GetOnlinePlayers;
+            Web.SendServerCommandFunc = Server.SendCommand;
+            Web.StartServerFunc = pack => Succeeds(() => StartServer(pack ?? CurrentPack));
+            Web.StopServerFunc = () => Succeeds(StopServer);
+            Web.GetTimedCommandsFunc = TimedCommands.GetTasks;
+            Web.SaveTimedCommandsFunc = tasks =>
+            {
+                TimedCommands.UpdateTasks(tasks);
+                Settings.TimedCommands = TimedCommands.GetTasks();
+                Settings.Save(SettingsPath);
+            };
+            Web.GetBackupListFunc = () => Backup.GetBackupList()
+                .Select(f => new BackupEntry { FileName = f, Created = File.GetLastWriteTime(f).ToString("yyyy-MM-dd HH:mm:ss") }).ToList();
+            Web.BackupNowFunc = Backup.PerformBackup;
+            Web.RollbackBackupFunc = (file, pack) => Succeeds(() => Backup.Rollback(file, string.IsNullOrEmpty(pack) ? CurrentPack : pack));
+            Web.GetWhitelistFunc = () => Whitelist.LoadWhitelist(Path.Combine(PathSecurityService.GetModpackPath(CurrentPack), "whitelist.json"));
+            Web.AddWhitelistFunc = name => EditWhitelist(name, true);
+            Web.RemoveWhitelistFunc = name => EditWhitelist(name, false);
+            Web.GetBanlistFunc = Banlist.GetBanEntries;
+            Web.AddBanFunc = Banlist.AddBan;
+            Web.UnbanFunc = Banlist.Unban;
+            Web.GetModsFunc = () => Mods.GetMods(Path.Combine(PathSecurityService.GetModpackPath(CurrentPack), "mods"));
+            Web.SetModEnabledFunc = (fileName, enabled) =>
+            {
+                var mod = Web.GetModsFunc().FirstOrDefault(m => m.FileName == fileName);
+                if (mod != null && mod.IsEnabled != enabled) Mods.SetModEnabled(mod, enabled);
+            };
+            Web.GetAllProfilesFunc = Profiles.GetAllProfiles;
+            Web.GetModpackListFunc = () => GetModpackNames().Select(name =>
+            {
+                Settings.ModpackConfigs.TryGetValue(name, out var config);
+                config = config ?? new SettingsModel.ModpackConfig();
+                return new ModpackItem { Name = name, Path = PathSecurityService.GetModpackPath(name), JavaVersion = config.JavaVersion, JvmArgs = config.JvmArgs };
+            }).ToList();
+            Web.GetSettingsFunc = () => Settings;
+            Web.SaveSettingsFunc = SaveSettings;
+            Web.Start();
+        }
+
+        /// <summary>
+        /// Saves the settings to config/settings.json and hands them to the services as the start does.
+        /// </summary>
+        public static void SaveSettings(SettingsModel settings)
+        {
+            if (settings == null) return;
+            Settings = settings;
+            Settings.Save(SettingsPath);
+            ApplySettings();
+        }
+
+        private static async Task<bool> Succeeds(Func<Task> action)
+        {
+            try { await action(); return true; }
+            catch (Exception ex) { Logger.Error(ex, "Web 操作失败"); return false; }
+        }
+
+        /// <summary>
+        /// What the whitelist dialog does: whitelist.json first, then the server command; only while
+        /// the pack's whitelist is on.
+        /// </summary>
+        private static void EditWhitelist(string name, bool add)
+        {
+            var packPath = PathSecurityService.GetModpackPath(CurrentPack);
+            if (string.IsNullOrEmpty(name) || !Whitelist.CanManage(packPath)) return;
+            var path = Path.Combine(packPath, "whitelist.json");
+            var players = Whitelist.LoadWhitelist(path);
+            bool listed = players.Any(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (add == listed) return;
+            if (add) players.Add(new WhitelistService.WhitelistPlayer { Name = name });
+            else players.RemoveAll(p => p.Name == name);
+            Whitelist.SaveWhitelist(path, players);
+            Server.SendCommand($"whitelist {(add ? "add" : "remove")} {name}");
         }
 
         /// <summary>
@@ -128,6 +220,7 @@ namespace MinecraftServerManager
             Diagnostics.Dispose();
             Mail.Dispose();
             AIConfig.Dispose();
+            Web.Dispose();
             _monitoredPack = null;
             Logger.Info("服务已停止");
         }

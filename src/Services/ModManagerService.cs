@@ -145,23 +145,9 @@ namespace MinecraftServerManager.Services
                     return;
                 }
 
-                var sourcePath = selectedMod.FilePath;
-                // A name ending in ".jar.off" just loses its last four characters, e.g.
-                // "foo.jar.off" becomes "foo.jar". Any other ".off" name has each ".off" swapped
-                // for ".jar", e.g. "foo.off" becomes "foo.jar".
-                var targetPath = sourcePath.EndsWith(".jar.off", StringComparison.OrdinalIgnoreCase)
-                    ? sourcePath.Substring(0, sourcePath.Length - ".off".Length)
-                    : sourcePath.Replace(".off", ".jar");
-
                 try
                 {
-                    // File.Move throws if the target name already exists, so an enabled and a
-                    // disabled copy of the same mod leave both files untouched and the catch shows
-                    // the message.
-                    File.Move(sourcePath, targetPath);
-                    selectedMod.FilePath = targetPath;
-                    selectedMod.IsEnabled = true;
-                    selectedMod.FileName = Path.GetFileName(targetPath);
+                    SetModEnabled(selectedMod, true);
                     hasModifications = true;
                     // The rebuild re-sorts by name, so the same index can now point at a different
                     // mod; the selection is restored by position only.
@@ -196,17 +182,9 @@ namespace MinecraftServerManager.Services
                     return;
                 }
 
-                var sourcePath = selectedMod.FilePath;
-                // Disabling only appends ".off", so the enable branch can later strip it back off
-                // to the exact original name.
-                var targetPath = sourcePath + ".off";
-
                 try
                 {
-                    File.Move(sourcePath, targetPath);
-                    selectedMod.FilePath = targetPath;
-                    selectedMod.IsEnabled = false;
-                    selectedMod.FileName = Path.GetFileName(targetPath);
+                    SetModEnabled(selectedMod, false);
                     hasModifications = true;
                     RefreshModList(listBox, modsPath, modFiles);
 
@@ -259,15 +237,11 @@ namespace MinecraftServerManager.Services
         }
 
         /// <summary>
-        /// 刷新Mod列表
+        /// Mod列表：the mods folder's *.jar (enabled) and *.off (disabled) files.
         /// </summary>
-        private void RefreshModList(ListBox listBox, string modsPath, List<ModEntry> modFiles)
+        public List<ModEntry> GetMods(string modsPath)
         {
-            // Read before Clear, because clearing the items resets SelectedIndex to -1.
-            var selectedIndex = listBox.SelectedIndex;
-            listBox.Items.Clear();
-            modFiles.Clear();
-
+            var modFiles = new List<ModEntry>();
             if (Directory.Exists(modsPath))
             {
                 // 启用的Mod
@@ -296,6 +270,42 @@ namespace MinecraftServerManager.Services
             // Enabled and disabled files are merged into one list in name order; ordinal
             // ignore-case keeps the order independent of the current culture.
             modFiles.Sort((a, b) => string.Compare(a.FileName, b.FileName, StringComparison.OrdinalIgnoreCase));
+            return modFiles;
+        }
+
+        /// <summary>
+        /// 启用/禁用Mod by renaming its file; the entry follows the new name.
+        /// </summary>
+        public void SetModEnabled(ModEntry mod, bool enable)
+        {
+            var sourcePath = mod.FilePath;
+            // Disabling only appends ".off", so enabling can later strip it back off to the exact
+            // original name. A name ending in ".jar.off" just loses its last four characters, e.g.
+            // "foo.jar.off" becomes "foo.jar". Any other ".off" name has each ".off" swapped for
+            // ".jar", e.g. "foo.off" becomes "foo.jar".
+            var targetPath = !enable ? sourcePath + ".off"
+                : sourcePath.EndsWith(".jar.off", StringComparison.OrdinalIgnoreCase)
+                    ? sourcePath.Substring(0, sourcePath.Length - ".off".Length)
+                    : sourcePath.Replace(".off", ".jar");
+
+            // File.Move throws if the target name already exists, so an enabled and a disabled
+            // copy of the same mod leave both files untouched and the caller sees the exception.
+            File.Move(sourcePath, targetPath);
+            mod.FilePath = targetPath;
+            mod.IsEnabled = enable;
+            mod.FileName = Path.GetFileName(targetPath);
+        }
+
+        /// <summary>
+        /// 刷新Mod列表
+        /// </summary>
+        private void RefreshModList(ListBox listBox, string modsPath, List<ModEntry> modFiles)
+        {
+            // Read before Clear, because clearing the items resets SelectedIndex to -1.
+            var selectedIndex = listBox.SelectedIndex;
+            listBox.Items.Clear();
+            modFiles.Clear();
+            modFiles.AddRange(GetMods(modsPath));
 
             foreach (var mod in modFiles)
             {

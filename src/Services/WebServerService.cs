@@ -38,13 +38,13 @@ namespace MinecraftServerManager.Services
         public Func<string, string, Task<bool>> RollbackBackupFunc;
         public Func<string, Task<bool>> StartServerFunc;
         public Func<Task<bool>> StopServerFunc;
-        public Func<List<WhitelistPlayer>> GetWhitelistFunc;
+        public Func<List<WhitelistService.WhitelistPlayer>> GetWhitelistFunc;
         public Action<string> AddWhitelistFunc;
         public Action<string> RemoveWhitelistFunc;
-        public Func<List<BanEntry>> GetBanlistFunc;
+        public Func<List<BanlistService.BanUserEntry>> GetBanlistFunc;
         public Action<string, string, string> AddBanFunc;
         public Action<string> UnbanFunc;
-        public Func<List<ModInfo>> GetModsFunc;
+        public Func<List<ModManagerService.ModEntry>> GetModsFunc;
         public Action<string, bool> SetModEnabledFunc;
         public Func<List<PlayerProfile>> GetAllProfilesFunc;
         public Func<SettingsModel> GetSettingsFunc;
@@ -393,19 +393,19 @@ namespace MinecraftServerManager.Services
 
         private void HandleApiWhitelist(HttpListenerRequest request, HttpListenerResponse response)
         {
-            if (request.HttpMethod == "GET") { SendJson(response, GetWhitelistFunc?.Invoke() ?? new List<WhitelistPlayer>()); }
+            if (request.HttpMethod == "GET") { SendJson(response, GetWhitelistFunc?.Invoke() ?? new List<WhitelistService.WhitelistPlayer>()); }
             else if (request.HttpMethod == "POST") { using (var reader = new StreamReader(request.InputStream, request.ContentEncoding)) { var data = JsonConvert.DeserializeAnonymousType(reader.ReadToEnd(), new { action = "", playerName = "" }); if (data == null) return; if (data.action == "add") { AddWhitelistFunc?.Invoke(data.playerName); } else if (data.action == "remove") { RemoveWhitelistFunc?.Invoke(data.playerName); } SendJson(response, new { success = true }); } }
         }
 
         private void HandleApiBanlist(HttpListenerRequest request, HttpListenerResponse response)
         {
-            if (request.HttpMethod == "GET") { SendJson(response, GetBanlistFunc?.Invoke() ?? new List<BanEntry>()); }
+            if (request.HttpMethod == "GET") { SendJson(response, GetBanlistFunc?.Invoke() ?? new List<BanlistService.BanUserEntry>()); }
             else if (request.HttpMethod == "POST") { using (var reader = new StreamReader(request.InputStream, request.ContentEncoding)) { var data = JsonConvert.DeserializeAnonymousType(reader.ReadToEnd(), new { action = "", playerName = "", reason = "", duration = "" }); if (data == null) return; if (data.action == "add") { AddBanFunc?.Invoke(data.playerName, data.reason, data.duration); } else if (data.action == "remove") { UnbanFunc?.Invoke(data.playerName); } SendJson(response, new { success = true }); } }
         }
 
         private void HandleApiMods(HttpListenerRequest request, HttpListenerResponse response)
         {
-            if (request.HttpMethod == "GET") { SendJson(response, GetModsFunc?.Invoke() ?? new List<ModInfo>()); }
+            if (request.HttpMethod == "GET") { SendJson(response, GetModsFunc?.Invoke() ?? new List<ModManagerService.ModEntry>()); }
             else if (request.HttpMethod == "POST") { using (var reader = new StreamReader(request.InputStream, request.ContentEncoding)) { var data = JsonConvert.DeserializeAnonymousType(reader.ReadToEnd(), new { fileName = "", enabled = false }); if (data != null) SetModEnabledFunc?.Invoke(data.fileName, data.enabled); SendJson(response, new { success = true }); } }
         }
 

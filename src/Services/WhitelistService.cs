@@ -232,7 +232,7 @@ namespace MinecraftServerManager.Services
         /// Any read or parse failure, a missing file, or JSON null all yield an empty list, so a
         /// corrupt file looks the same as an empty whitelist.
         /// </summary>
-        private List<WhitelistPlayer> LoadWhitelist(string path)
+        public List<WhitelistPlayer> LoadWhitelist(string path)
         {
             try
             {
@@ -251,7 +251,7 @@ namespace MinecraftServerManager.Services
             return new List<WhitelistPlayer>();
         }
 
-        private void SaveWhitelist(string path, List<WhitelistPlayer> players)
+        public void SaveWhitelist(string path, List<WhitelistPlayer> players)
         {
             try
             {

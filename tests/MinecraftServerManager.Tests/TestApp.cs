@@ -21,6 +21,7 @@ namespace MinecraftServerManager.Tests
         public static void Start(Action<SettingsModel> configure = null)
         {
             var settings = new SettingsModel();
+            settings.WebConfig.Port = FreePort();
             configure?.Invoke(settings);
             Directory.CreateDirectory(App.ConfigDirectory);
             settings.Save(App.SettingsPath);
