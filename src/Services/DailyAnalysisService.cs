@@ -261,10 +261,13 @@ namespace MinecraftServerManager.Services
                     _emailService.Initialize(settings.EmailConfig);
                 }
 
-                await _emailService.SendAlertEmail(
+                // False when mail is not set up (no sender or no receivers): the report is then
+                // saved below like one whose send failed.
+                if (!await _emailService.SendAlertEmail(
                     $"服务器分析报告 - {DateTime.Now:yyyy-MM-dd HH:mm}",
                     body,
-                    null);
+                    null))
+                    throw new InvalidOperationException("邮件未配置");
                 Logger.Info("===== 报告已通过邮件发送 =====");
             }
             catch (Exception emailEx)
@@ -303,6 +306,7 @@ namespace MinecraftServerManager.Services
 
                 foreach (var serverDir in Directory.GetDirectories(gameRoot))
                 {
+                    var packStart = result.Length;
                     var logPath = Path.Combine(serverDir, "logs", "latest.log");
                     if (File.Exists(logPath))
                     {
@@ -330,10 +334,8 @@ namespace MinecraftServerManager.Services
                         }
                         if (errorCount > 0)
                         {
-                            // The header goes at the very front of the shared builder, so with
-                            // several servers each later header lands above the earlier servers'
-                            // lines.
-                            result.Insert(0, $"<p>整合包 {Path.GetFileName(serverDir)}: {errorCount}条异常</p>");
+                            // The header goes in front of this pack's own lines.
+                            result.Insert(packStart, $"<p>整合包 {Path.GetFileName(serverDir)}: {errorCount}条异常</p>");
                         }
                     }
                 }

@@ -137,9 +137,6 @@ namespace MinecraftServerManager.Services
 
             // 发送EHLO命令
             await SendSmtpCommand(ssl, "EHLO localhost");
-            // Each reply is taken from a single read of up to 4096 bytes, so a multi-line EHLO
-            // reply that comes in more than one packet may be read only in part, and the rest is
-            // then read as the reply to the next command.
             response = await ReadSmtpResponse(ssl);
             Logger.Info($"SMTP << {response}");
 
@@ -194,9 +191,11 @@ namespace MinecraftServerManager.Services
             message.AppendLine($"Message-ID: <{messageId}>");
             message.AppendLine("MIME-Version: 1.0");
             message.AppendLine($"Content-Type: multipart/mixed; boundary=\"{boundary}\"");
-            // The zone offset is a fixed string, so the header is only right when the local clock
-            // is at UTC+8.
-            message.AppendLine($"Date: {DateTime.Now:ddd, dd MMM yyyy HH:mm:ss +0800}");
+            // RFC 5322 form with the machine's own offset, e.g. "Mon, 14 Dec 2026 12:03:00 +0800",
+            // in English whatever the culture.
+            var date = DateTimeOffset.Now;
+            message.AppendLine("Date: " + date.ToString("ddd, dd MMM yyyy HH:mm:ss ", System.Globalization.CultureInfo.InvariantCulture)
+                + date.ToString("zzz", System.Globalization.CultureInfo.InvariantCulture).Replace(":", ""));
             message.AppendLine();
 
             // HTML正文部分
@@ -231,7 +230,8 @@ namespace MinecraftServerManager.Services
             // that line ends DATA.
             message.Append(".");
 
-            await SendSmtpCommand(ssl, message.ToString());
+            // AppendLine ends lines with the platform's newline; SMTP needs CRLF everywhere.
+            await SendSmtpCommand(ssl, message.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n"));
             response = await ReadSmtpResponse(ssl);
             Logger.Info($"SMTP << {response}");
 
@@ -251,10 +251,18 @@ namespace MinecraftServerManager.Services
         private async Task<string> ReadSmtpResponse(System.Net.Security.SslStream ssl)
         {
             var buffer = new byte[4096];
-            var bytesRead = await ssl.ReadAsync(buffer, 0, buffer.Length);
-            // A read of 0 bytes (connection closed) gives an empty string, and StartsWith("235")
-            // is then false.
-            return System.Text.Encoding.ASCII.GetString(buffer, 0, bytesRead).Trim();
+            var reply = new System.Text.StringBuilder();
+            // A multi-line reply can come in several reads (one TLS record per line), so reading
+            // goes on until its last line, "NNN" with a space or nothing after it, has ended.
+            while (!System.Text.RegularExpressions.Regex.IsMatch(reply.ToString(), @"(^|\n)\d{3}( [^\n]*)?\n$"))
+            {
+                var bytesRead = await ssl.ReadAsync(buffer, 0, buffer.Length);
+                // A read of 0 bytes (connection closed) ends the reply; an empty one does not
+                // start with "235".
+                if (bytesRead == 0) break;
+                reply.Append(System.Text.Encoding.ASCII.GetString(buffer, 0, bytesRead));
+            }
+            return reply.ToString().Trim();
         }
 
         /// <summary>

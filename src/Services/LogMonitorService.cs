@@ -30,13 +30,6 @@ namespace MinecraftServerManager.Services
         private readonly ConcurrentQueue<string> _logBuffer = new();
         private readonly int _maxBufferSize = 200;
 
-        // 静默期记录
-        private readonly ConcurrentDictionary<string, DateTime> _alertHistory = new();
-        /// <summary>
-        /// A line with the same fingerprint alerts at most once in this many minutes.
-        /// </summary>
-        private readonly int _quietMinutes = 5;
-
         private System.Timers.Timer? _patrolTimer;
         private int _errorThreshold = 5;
         private int _consecutiveErrors;
@@ -234,15 +227,11 @@ namespace MinecraftServerManager.Services
             // 生成错误指纹（前100字符）
             var errorKey = line.Length > 100 ? line.Substring(0, 100) : line;
 
-            // 检查静默期
-            if (_alertHistory.TryGetValue(errorKey, out var lastTime))
-            {
-                if ((DateTime.Now - lastTime).TotalMinutes < _quietMinutes)
-                    return;
-            }
-            // Set before the await, so a line that repeats right away is held back even while the
-            // diagnosis is still running.
-            _alertHistory[errorKey] = DateTime.Now;
+            // 检查静默期: a line with the same fingerprint alerts at most once in
+            // LogConfig.AlertQuietMinutes. Checked before the await, so a line that repeats right
+            // away is held back even while the diagnosis is still running.
+            if (!_diagnosticService.ShouldSendAlert(errorKey))
+                return;
 
             // 获取上下文日志（最近60行）
             var ctx = GetCrashContext();

@@ -55,9 +55,7 @@ namespace MinecraftServerManager.Tests
             Dir("Logs", "server", pack);
             Dir("Backup-world", pack);
             int gamePort = FreePort(), rconPort = FreePort();
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            var psi = new ProcessStartInfo("bash", $"\"{Path.Combine(root, "stubs", "minecraft-server", "layout.sh")}\" \"{App.AppDirectory}\" {pack} {gamePort} {rconPort}") { UseShellExecute = false };
+            var psi = new ProcessStartInfo("bash", $"\"{Stub("minecraft-server", "layout.sh")}\" \"{App.AppDirectory}\" {pack} {gamePort} {rconPort}") { UseShellExecute = false };
             using (var process = Process.Start(psi))
             {
                 process.WaitForExit();
@@ -65,6 +63,13 @@ namespace MinecraftServerManager.Tests
             }
             App.GetModpackConfig(pack).JvmArgs = jvmArgs;
             return (gamePort, rconPort);
+        }
+
+        public static string Stub(params string[] parts)
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            return Path.Combine(root, "stubs", Path.Combine(parts));
         }
 
         /// <summary>The server output as App writes it for LogMonitorService.</summary>
