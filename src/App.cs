@@ -153,7 +153,52 @@ namespace MinecraftServerManager
             }).ToList();
             Web.GetSettingsFunc = () => Settings;
             Web.SaveSettingsFunc = SaveSettings;
+            Web.AskAIFunc = (deviceId, question) => AskConfigAssistant(question);
             Web.Start();
+        }
+
+        /// <summary>
+        /// AI 智能配置助手: asks the AI to turn the question into server.properties changes and applies
+        /// them to the current pack's file; comments and the order of the other lines stay.
+        /// </summary>
+        private static async Task<string> AskConfigAssistant(string question)
+        {
+            var path = Path.Combine(PathSecurityService.GetModpackPath(CurrentPack), "server.properties");
+            var lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
+            Func<string, string> keyOf = line => line.TrimStart().StartsWith("#") || !line.Contains("=") ? null : line.Substring(0, line.IndexOf('=')).Trim();
+            var current = new Dictionary<string, string>();
+            foreach (var line in lines.Where(l => keyOf(l) != null))
+                current[keyOf(line)] = line.Substring(line.IndexOf('=') + 1).Trim();
+
+            var ai = Settings.AIConfig;
+            var changes = await AIConfig.ParseNaturalLanguageAsync(question, current, ai.ApiUrl, ai.ApiKey, ai.Model);
+            var names = AIServerConfigService.GetAllTranslationsStatic();
+            var done = new List<string>();
+            foreach (var change in changes)
+            {
+                var label = names.TryGetValue(change.Key, out var name) ? $"{name}({change.Key})" : change.Key;
+                int index = lines.FindIndex(l => keyOf(l) == change.Key);
+                if (change.Value == "__DELETE__")
+                {
+                    if (index < 0) continue;
+                    lines.RemoveAt(index);
+                    done.Add("已删除 " + label);
+                }
+                else if (index >= 0)
+                {
+                    lines[index] = change.Key + "=" + change.Value;
+                    done.Add($"已修改 {label} = {change.Value}");
+                }
+                else
+                {
+                    lines.Add(change.Key + "=" + change.Value);
+                    done.Add($"已添加 {label} = {change.Value}");
+                }
+            }
+            if (done.Count == 0) return "没有修改任何配置";
+            File.WriteAllLines(path, lines);
+            Logger.Info("AI 配置助手修改了 server.properties: " + string.Join("; ", done));
+            return "server.properties 已更新（重启服务器后生效）：\n" + string.Join("\n", done);
         }
 
         /// <summary>

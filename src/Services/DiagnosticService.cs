@@ -273,7 +273,7 @@ namespace MinecraftServerManager.Services
 
                 var response = await _httpClient.SendAsync(httpRequest);
                 var responseContent = await response.Content.ReadAsStringAsync();
-                // The HTTP status is not checked; only the shape of the JSON decides the outcome.
+                // Only the shape of the JSON decides the outcome, not the HTTP status.
                 var jsonResponse = JObject.Parse(responseContent);
 
                 string? analysis = null;
@@ -282,10 +282,9 @@ namespace MinecraftServerManager.Services
                     analysis = choices[0]?["message"]?["content"]?.ToString();
                 }
 
-                // A reply without choices, for example an error body, still returns a placeholder
-                // string, so the caller marks the source as AI. A body that is not JSON throws and
-                // returns null.
-                return analysis ?? "AI分析未返回有效结果";
+                // A reply without choices, for example the error body of a wrong key, returns null
+                // like a body that is not JSON, so the caller keeps the local rules alone.
+                return analysis;
             }
             catch (Exception ex)
             {

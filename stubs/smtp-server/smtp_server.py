@@ -5,11 +5,13 @@ in the mail folder.
 
 Usage: smtp_server.py <port> <user> <password> <mail folder>
 """
+import logging
 import os
 import ssl
 import sys
 import threading
 import time
+import warnings
 
 from aiosmtpd.controller import Controller
 from aiosmtpd.smtp import AuthResult
@@ -17,6 +19,8 @@ from aiosmtpd.smtp import AuthResult
 here = os.path.dirname(os.path.abspath(__file__))
 port, user, password, folder = int(sys.argv[1]), sys.argv[2], sys.argv[3], sys.argv[4]
 os.makedirs(folder, exist_ok=True)
+warnings.simplefilter("ignore")
+logging.getLogger("mail.log").setLevel(logging.ERROR)
 count = 0
 lock = threading.Lock()
 

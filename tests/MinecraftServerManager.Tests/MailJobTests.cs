@@ -20,9 +20,7 @@ namespace MinecraftServerManager.Tests
 
         public MailJobTests()
         {
-            _smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"\"{TestApp.Stub("smtp-server", "smtp_server.py")}\" {_smtpPort} mc@localhost secret \"{_mailDir}\"")
-            { UseShellExecute = false, RedirectStandardError = true });
-            TestApp.WaitFor(() => { try { new TcpClient("127.0.0.1", _smtpPort).Close(); return true; } catch (SocketException) { return false; } });
+            _smtp = TestApp.StartStub("smtp-server/smtp_server.py", _smtpPort, $"mc@localhost secret \"{_mailDir}\"");
         }
 
         public void Dispose()
@@ -74,7 +72,7 @@ namespace MinecraftServerManager.Tests
         }
 
         [Fact]
-        public async Task Report_Mailed_SavedWhenMailNotSet()
+        public async Task Report_MailedWithEachPackHeaderAboveItsLines_SavedWhenMailNotSet()
         {
             TestApp.Dir("Game");
             foreach (var pack in new[] { "alpha", "beta" })
@@ -83,11 +81,22 @@ namespace MinecraftServerManager.Tests
                 File.WriteAllText(Path.Combine(App.AppDirectory, "Game", pack, "logs", "latest.log"),
                     $"[10:00:00] [Server thread/INFO]: fine\n[10:00:01] [Server thread/ERROR]: {pack} failed to tick\n");
             }
-            NLog.LogManager.GetLogger("ReportTest").Error("报告测试错误");
-            TestApp.Start(s => MailTo(s));
-
-            await App.Reports.GenerateAndSendReport();
-            Assert.Contains("服务器分析报告", Mails().Single());
+            // The logs reach the mail through the diagnosis, whose AI stand-in quotes their error lines.
+            var aiPort = TestApp.FreePort();
+            using (var ai = TestApp.StartStub("ai-endpoint/ai_server.py", aiPort, "sk-test"))
+            {
+                TestApp.Start(s => { MailTo(s); s.AIConfig.Enabled = true; s.AIConfig.ApiKey = "sk-test"; s.AIConfig.ApiUrl = $"http://127.0.0.1:{aiPort}/v1"; });
+                // The report reads the last 300 lines of today's Software-Log: only this error among them.
+                var logger = NLog.LogManager.GetLogger("ReportTest");
+                for (int i = 0; i < 300; i++) logger.Info("填充");
+                logger.Error("报告测试错误");
+                await App.Reports.GenerateAndSendReport();
+                ai.Kill();
+            }
+            var report = System.Net.WebUtility.HtmlDecode(Mails().Single());
+            foreach (var pack in new[] { "alpha", "beta" })
+                Assert.Contains($"整合包 {pack}: 1条异常[10:00:01] [Server thread/ERROR]: {pack} failed to tick\n", report);
+            Assert.Contains("报告测试错误", report);
 
             TestApp.Start();
             var reports = TestApp.Dir("Logs", "reports");

@@ -25,6 +25,8 @@ namespace MinecraftServerManager.Tests
             configure?.Invoke(settings);
             Directory.CreateDirectory(App.ConfigDirectory);
             settings.Save(App.SettingsPath);
+            Directory.CreateDirectory(Path.Combine(App.AppDirectory, "adminuser"));
+            File.WriteAllText(Path.Combine(App.AppDirectory, "adminuser", "admin.json"), "[\"test-device\"]");
             Restart();
         }
 
@@ -70,6 +72,14 @@ namespace MinecraftServerManager.Tests
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             return Path.Combine(root, "stubs", Path.Combine(parts));
+        }
+
+        /// <summary>Starts a Python stand-in from stubs/ and waits until it listens on the port.</summary>
+        public static Process StartStub(string script, int port, string args)
+        {
+            var process = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"\"{Stub(script)}\" {port} {args}") { UseShellExecute = false });
+            WaitFor(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } });
+            return process;
         }
 
         /// <summary>The server output as App writes it for LogMonitorService.</summary>

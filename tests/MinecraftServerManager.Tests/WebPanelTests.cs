@@ -10,16 +10,10 @@ using Xunit;
 
 namespace MinecraftServerManager.Tests
 {
-    /// <summary>The web panel as App.StartServices serves it, for the device in adminuser/admin.json.</summary>
+    /// <summary>The web panel as App.StartServices serves it, for the device TestApp puts in adminuser/admin.json.</summary>
     public class WebPanelTests : IDisposable
     {
-        private const string Device = "test-device";
-
-        public WebPanelTests()
-        {
-            Directory.CreateDirectory(Path.Combine(App.AppDirectory, "adminuser"));
-            File.WriteAllText(Path.Combine(App.AppDirectory, "adminuser", "admin.json"), "[\"" + Device + "\"]");
-        }
+        public const string Device = "test-device";
 
         public void Dispose() => App.StopServices();
 
