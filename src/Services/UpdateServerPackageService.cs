@@ -112,6 +112,7 @@ namespace MinecraftServerManager.Services
                 config.AppendLine();
                 config.AppendLine("    root /var/www/update-server;");
                 config.AppendLine("    index index.html;");
+                config.AppendLine("    rewrite ^/api/update/check$ /api/update/check.php last;");
                 config.AppendLine();
                 config.AppendLine("    # 允许下载更新文件");
                 config.AppendLine("    location /updates/ {");
@@ -146,6 +147,7 @@ namespace MinecraftServerManager.Services
                 config.AppendLine();
                 config.AppendLine("    root /var/www/update-server;");
                 config.AppendLine("    index index.html;");
+                config.AppendLine("    rewrite ^/api/update/check$ /api/update/check.php last;");
                 config.AppendLine();
                 config.AppendLine("    # 允许下载更新文件");
                 config.AppendLine("    location /updates/ {");
@@ -170,7 +172,8 @@ namespace MinecraftServerManager.Services
 
             // This file is copied verbatim into sites-available by the deploy script, so its paths
             // must match the folders the script creates.
-            File.WriteAllText(Path.Combine(nginxDir, "update.conf"), config.ToString(), Encoding.UTF8);
+            // Written without a byte-order mark, which nginx would read as part of the first line.
+            File.WriteAllText(Path.Combine(nginxDir, "update.conf"), config.ToString(), new UTF8Encoding(false));
         }
 
         /// <summary>
@@ -272,8 +275,9 @@ namespace MinecraftServerManager.Services
             php.AppendLine("]);");
 
             // The file is named check.php, while the README points clients at /api/update/check
-            // with no extension; that address has to map onto this file for the check to work.
-            File.WriteAllText(Path.Combine(updateDir, "check.php"), php.ToString(), Encoding.UTF8);
+            // with no extension; the nginx config rewrites that address onto this file. Without a
+            // byte-order mark, which PHP would send in front of the JSON.
+            File.WriteAllText(Path.Combine(updateDir, "check.php"), php.ToString(), new UTF8Encoding(false));
 
             // 同时生成首页 index.php
             var indexPhp = "<?php\n" +
@@ -282,7 +286,7 @@ namespace MinecraftServerManager.Services
                 "echo json_encode(['status' => 'ok', 'service' => 'MinecraftServerManager Update Server']);\n";
             // The api root gets its own small status endpoint, which is the address the deploy
             // script prints at the end.
-            File.WriteAllText(Path.Combine(apiDir, "index.php"), indexPhp, Encoding.UTF8);
+            File.WriteAllText(Path.Combine(apiDir, "index.php"), indexPhp, new UTF8Encoding(false));
         }
 
         /// <summary>
