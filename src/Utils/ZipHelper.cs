@@ -4,6 +4,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using SharpCompress.Archives.SevenZip;
+using SharpCompress.Readers;
 
 namespace MinecraftServerManager.Utils
 {
@@ -150,10 +152,52 @@ namespace MinecraftServerManager.Utils
         #region 7z 解压
 
         /// <summary>
-        /// 解压7z文件（目前未实现）
+        /// 解压7z文件
         /// </summary>
+        /// <param name="archiveFile">7z文件路径</param>
+        /// <param name="outputFolder">输出文件夹</param>
+        /// <param name="progressCallback">进度回调</param>
         public static void Extract7Zip(string archiveFile, string outputFolder, Action<string, double> progressCallback = null)
         {
+            try
+            {
+                using (var archive = SevenZipArchive.Open(archiveFile, new ReaderOptions()))
+                {
+                    var totalEntries = archive.Entries.Count;
+                    var processedEntries = 0;
+
+                    foreach (var entry in archive.Entries)
+                    {
+                        // Throws if the entry would land outside outputFolder, aborting the whole
+                        // extraction.
+                        var fullPath = ResolveEntryPath(outputFolder, entry.Key);
+                        var directory = entry.IsDirectory ? fullPath : Path.GetDirectoryName(fullPath);
+
+                        if (!Directory.Exists(directory))
+                        {
+                            Directory.CreateDirectory(directory);
+                        }
+
+                        if (!entry.IsDirectory)
+                        {
+                            using (var entryStream = entry.OpenEntryStream())
+                            using (var fileStream = File.Create(fullPath))
+                            {
+                                entryStream.CopyTo(fileStream);
+                            }
+                        }
+
+                        processedEntries++;
+                        var progress = (double)processedEntries / totalEntries * 100;
+                        progressCallback?.Invoke(entry.Key, progress);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, $"解压7z文件失败: {archiveFile}");
+                throw;
+            }
         }
         #endregion
 
