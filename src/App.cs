@@ -287,7 +287,10 @@ namespace MinecraftServerManager
                 lock (ServerLogLock)
                 {
                     Directory.CreateDirectory(dir);
-                    File.AppendAllText(Path.Combine(dir, DateTime.Now.ToString("yyyy-MM-dd") + ".log"), line + Environment.NewLine);
+                    // Shared for reading, because LogMonitorService reads the file as it grows.
+                    using (var file = new FileStream(Path.Combine(dir, DateTime.Now.ToString("yyyy-MM-dd") + ".log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+                    using (var writer = new StreamWriter(file))
+                        writer.WriteLine(line);
                 }
             }
             catch (Exception ex) { Logger.Error(ex, "写入服务器日志失败"); }

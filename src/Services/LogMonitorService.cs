@@ -22,6 +22,11 @@ namespace MinecraftServerManager.Services
         
         private string? _currentLogFile;
         private long _lastPosition;
+        /// <summary>
+        /// Change events can be raised at the same time; one read at a time keeps a line from
+        /// being read, and alerted, twice.
+        /// </summary>
+        private readonly object _readLock = new object();
         
         public event Action<string>? OnNewLogLine;
         public event Action<string, string>? OnCrashDetected;
@@ -139,6 +144,7 @@ namespace MinecraftServerManager.Services
 
             try
             {
+                lock (_readLock)
                 using (var fs = new FileStream(_currentLogFile!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     // Only bytes after the last read are processed, and the position moves on only
@@ -164,6 +170,7 @@ namespace MinecraftServerManager.Services
                 await Task.Delay(100);
                 try
                 {
+                    lock (_readLock)
                     using (var fs = new FileStream(_currentLogFile!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                     {
                         fs.Seek(_lastPosition, SeekOrigin.Begin);

@@ -197,8 +197,8 @@ namespace MinecraftServerManager.Tests
             App.GetModpackConfig(Pack).JvmArgs = "-Xmx256M";
 
             await App.StartServer(Pack);
-            TestApp.WaitFor(() => !File.ReadAllText(bannedPlayers).Contains("Griefer"));
-            Assert.Contains("Unbanned Griefer", TestApp.ServerLog(Pack));
+            TestApp.WaitFor(() => TestApp.ServerLog(Pack).Contains("Unbanned Griefer"));
+            Assert.DoesNotContain("Griefer", File.ReadAllText(bannedPlayers));
             Assert.False(App.Banlist.GetBanEntries().Single(b => b.PlayerName == "Griefer").PendingUnban);
         }
     }

@@ -56,7 +56,8 @@ namespace MinecraftServerManager.Tests
             Dir("Game", pack);
             Dir("Logs", "server", pack);
             Dir("Backup-world", pack);
-            int gamePort = FreePort(), rconPort = FreePort();
+            int gamePort = FreePort(), rconPort;
+            do rconPort = FreePort(); while (rconPort == gamePort);
             var psi = new ProcessStartInfo("bash", $"\"{Stub("minecraft-server", "layout.sh")}\" \"{App.AppDirectory}\" {pack} {gamePort} {rconPort}") { UseShellExecute = false };
             using (var process = Process.Start(psi))
             {
