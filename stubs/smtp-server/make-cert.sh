@@ -9,5 +9,6 @@ if [ ! -f "$here/certs/cert.pem" ]; then
     -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
     -keyout "$here/certs/key.pem" -out "$here/certs/cert.pem" 2>/dev/null
 fi
-cp "$here/certs/cert.pem" /usr/local/share/ca-certificates/smtp-standin-localhost.crt
+fingerprint=$(openssl x509 -noout -fingerprint -sha1 -in "$here/certs/cert.pem" | tr -dc 'A-F0-9' | head -c 16)
+cp "$here/certs/cert.pem" "/usr/local/share/ca-certificates/smtp-standin-$fingerprint.crt"
 update-ca-certificates >/dev/null
