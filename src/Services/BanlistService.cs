@@ -85,7 +85,8 @@ namespace MinecraftServerManager.Services
             {
                 if (_sendCommand != null && _sendCommand($"pardon {entry.PlayerName}"))
                 {
-                    entry.PendingUnban = false;
+                    // Lifted like a timed unban: the entry leaves the list once the pardon is sent.
+                    _banEntries.Remove(entry);
                     _onUnbanLog?.Invoke($"[自动解封] {entry.PlayerName} 的封禁已到期，已自动解除（延迟执行）\n");
                 }
                 else

@@ -199,7 +199,8 @@ namespace MinecraftServerManager.Tests
             await App.StartServer(Pack);
             TestApp.WaitFor(() => TestApp.ServerLog(Pack).Contains("Unbanned Griefer"));
             Assert.DoesNotContain("Griefer", File.ReadAllText(bannedPlayers));
-            Assert.False(App.Banlist.GetBanEntries().Single(b => b.PlayerName == "Griefer").PendingUnban);
+            Assert.DoesNotContain(App.Banlist.GetBanEntries(), b => b.PlayerName == "Griefer");
+            Assert.DoesNotContain("Griefer", File.ReadAllText(Path.Combine(App.AppDirectory, "banuser.json")));
         }
     }
 }
