@@ -329,6 +329,9 @@ namespace MinecraftServerManager
         /// </summary>
         public static async Task StartServer(string pack)
         {
+            // ServerProcessService's own refusals, made before anything here changes.
+            if (Server.IsRunning) throw new InvalidOperationException("Server already running");
+            PathSecurityService.ValidatePath(PathSecurityService.GetModpackPath(pack));
             var config = GetModpackConfig(pack);
             config.LastStarted = DateTime.Now;
             Settings.Save(SettingsPath);

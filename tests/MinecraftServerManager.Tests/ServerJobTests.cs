@@ -58,6 +58,19 @@ namespace MinecraftServerManager.Tests
         }
 
         [Fact]
+        public async Task RunPack_RefusedStartLeavesRunningPackAndItsLog()
+        {
+            TestApp.Start();
+            TestApp.LayOutPack(Pack);
+            await App.StartServer(Pack);
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => App.StartServer("nope"));
+            Assert.Equal(Pack, App.CurrentPack);
+            App.Server.SendCommand("list");
+            TestApp.WaitFor(() => TestApp.ServerLog(Pack).Contains("There are 0 of a max of 20 players online"));
+        }
+
+        [Fact]
         public async Task Players_JoinAndLeave_OnlineListHistoryAndProfile()
         {
             TestApp.Start();
