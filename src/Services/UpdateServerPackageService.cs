@@ -113,6 +113,7 @@ namespace MinecraftServerManager.Services
                 config.AppendLine("    root /var/www/update-server;");
                 config.AppendLine("    index index.html;");
                 config.AppendLine("    rewrite ^/api/update/check$ /api/update/check.php last;");
+                config.AppendLine("    rewrite ^/api/$ /api/index.php last;");
                 config.AppendLine();
                 config.AppendLine("    # 允许下载更新文件");
                 config.AppendLine("    location /updates/ {");
@@ -148,6 +149,7 @@ namespace MinecraftServerManager.Services
                 config.AppendLine("    root /var/www/update-server;");
                 config.AppendLine("    index index.html;");
                 config.AppendLine("    rewrite ^/api/update/check$ /api/update/check.php last;");
+                config.AppendLine("    rewrite ^/api/$ /api/index.php last;");
                 config.AppendLine();
                 config.AppendLine("    # 允许下载更新文件");
                 config.AppendLine("    location /updates/ {");

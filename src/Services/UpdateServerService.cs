@@ -261,7 +261,10 @@ namespace MinecraftServerManager.Services
             await _backupService.PerformBackup();
             var currentExe = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
             var updateScript = Path.Combine(Path.GetTempPath(), "update_install.bat");
-            var scriptSource = EscapeForBatch(filePath);
+            // The download is a .zip: unpacked beside it, and the batch copies the unpacked files.
+            var unpacked = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath));
+            Utils.ZipHelper.ExtractFolder(filePath, unpacked);
+            var scriptSource = EscapeForBatch(unpacked);
             var scriptTarget = EscapeForBatch(Path.GetDirectoryName(currentExe));
             var scriptExe = EscapeForBatch(currentExe);
             File.WriteAllText(updateScript, "@echo off\r\n"

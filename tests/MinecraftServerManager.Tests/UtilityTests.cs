@@ -16,7 +16,7 @@ namespace MinecraftServerManager.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void UpdatePackage_NoByteOrderMarks_CheckAddressMappedInServingBlock(bool useHttps)
+        public void UpdatePackage_NoByteOrderMarks_StatusAndCheckAddressesMappedInServingBlock(bool useHttps)
         {
             var zipPath = UpdateServerPackageService.GeneratePackage("updates.example.com", useHttps);
             using (var zip = ZipFile.OpenRead(zipPath))
@@ -36,7 +36,9 @@ namespace MinecraftServerManager.Tests
                 Assert.StartsWith("# Minecraft Server Manager", config, System.StringComparison.Ordinal);
                 // The one block that serves files (the HTTPS one, when the HTTP one only redirects).
                 var servingBlock = config.Substring(config.IndexOf("server {", config.IndexOf(useHttps ? "return 301" : "server {")));
-                Assert.Contains("    rewrite ^/api/update/check$ /api/update/check.php last;\n", servingBlock.Replace("\r\n", "\n"));
+                servingBlock = servingBlock.Replace("\r\n", "\n");
+                Assert.Contains("    rewrite ^/api/update/check$ /api/update/check.php last;\n", servingBlock);
+                Assert.Contains("    rewrite ^/api/$ /api/index.php last;\n", servingBlock);
                 Assert.StartsWith("<?php", Read("api/update/check.php"), System.StringComparison.Ordinal);
                 Assert.StartsWith("<?php", Read("api/index.php"), System.StringComparison.Ordinal);
                 Assert.StartsWith("#!/bin/bash", Read("deploy.sh"));
