@@ -191,8 +191,7 @@ namespace MinecraftServerManager.Tests
             TestApp.LayOutPack(Pack, "-Xmx16M");
             await App.StartServer(Pack);
             var warningLog = Path.Combine(App.AppDirectory, "Warning-log", DateTime.Now.ToString("yyyy-MM-dd") + ".log");
-            TestApp.WaitFor(() => File.Exists(warningLog), 25);
-            Assert.Contains("内存警告 #1", File.ReadAllText(warningLog));
+            TestApp.WaitFor(() => File.Exists(warningLog) && TestApp.ReadShared(warningLog).Contains("内存警告 #1"), 25);
         }
 
         [Fact]

@@ -84,9 +84,12 @@ namespace MinecraftServerManager.Tests
         }
 
         /// <summary>The server output as App writes it for LogMonitorService.</summary>
-        public static string ServerLog(string pack)
+        public static string ServerLog(string pack) =>
+            ReadShared(Path.Combine(App.LogsDirectory, "server", pack, DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
+
+        /// <summary>A file the program may be writing at the moment.</summary>
+        public static string ReadShared(string path)
         {
-            var path = Path.Combine(App.LogsDirectory, "server", pack, DateTime.Now.ToString("yyyy-MM-dd") + ".log");
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 return new StreamReader(stream).ReadToEnd();
         }
