@@ -21,6 +21,11 @@ namespace MinecraftServerManager.Services
         private System.Timers.Timer? _backupTimer;
         private int _intervalMinutes = 60;
         private int _maxBackups = 50;
+        /// <summary>
+        /// One run at a time: a timed run that outlasts the interval, or a manual run during a
+        /// timed one, waits for the other, so one run's save-on never lands in another's copy.
+        /// </summary>
+        private readonly System.Threading.SemaphoreSlim _backupLock = new System.Threading.SemaphoreSlim(1, 1);
 
         public BackupService(ServerProcessService serverService)
         {
@@ -41,8 +46,8 @@ namespace MinecraftServerManager.Services
             // Minutes are turned into milliseconds, for example 60 * 60 * 1000 = 3,600,000. The
             // int product overflows above about 35,791 minutes.
             _backupTimer = new System.Timers.Timer(_intervalMinutes * 60 * 1000);
-            // Elapsed runs on a thread-pool thread. A backup that runs longer than the interval
-            // can overlap the next one.
+            // Elapsed runs on a thread-pool thread; a backup that runs longer than the interval
+            // makes the next one wait for it.
             _backupTimer.Elapsed += async (s, e) => await PerformBackup();
             _backupTimer.AutoReset = true;
             _backupTimer.Start();
@@ -56,6 +61,7 @@ namespace MinecraftServerManager.Services
 
         public async Task PerformBackup()
         {
+            await _backupLock.WaitAsync();
             try
             {
                 var gameDir = Path.Combine(App.AppDirectory, "Game");
@@ -75,8 +81,8 @@ namespace MinecraftServerManager.Services
                     Directory.CreateDirectory(dateDir);
 
                     // The name only has second precision. A second run within the same second
-                    // finds the zip already there, CreateFromDirectory throws, and the outer catch
-                    // ends the whole run.
+                    // finds the zip already there, CreateFromDirectory throws, and that pack's
+                    // backup fails.
                     var zipName = $"{now.ToString("HH-mm-ss")}.zip";
                     var zipPath = Path.Combine(dateDir, zipName);
 
@@ -97,9 +103,9 @@ namespace MinecraftServerManager.Services
                         await Task.Delay(2000);
                     }
 
+                    var tempDir = Path.Combine(Path.GetTempPath(), $"mc_backup_{Guid.NewGuid():N}");
                     try
                     {
-                        var tempDir = Path.Combine(Path.GetTempPath(), $"mc_backup_{Guid.NewGuid():N}");
                         Directory.CreateDirectory(tempDir);
 
                         // Only these three folders are copied. Restore uses the same list, so a
@@ -116,12 +122,14 @@ namespace MinecraftServerManager.Services
 
                                 // The copy opens source files with full sharing so that files the
                                 // server holds open can still be read. If that fails partway,
-                                // xcopy copies over the partial result.
+                                // xcopy copies over the partial result; if that fails too, this
+                                // pack gets no zip rather than one with a missing or partial world.
                                 if (!CopyDirectorySafe(worldPath, destPath))
                                 {
                                     // 文件被锁定，尝试使用 xcopy
                                     Logger.Warn($"CopyDirectorySafe失败，使用xcopy: {wd}");
-                                    CopyDirectoryFallback(worldPath, destPath);
+                                    if (!CopyDirectoryFallback(worldPath, destPath))
+                                        throw new IOException($"无法复制世界文件夹: {wd}");
                                 }
                                 hasContent = true;
                             }
@@ -138,8 +146,11 @@ namespace MinecraftServerManager.Services
                             Logger.Warn($"没有世界文件夹需要备份");
                         }
 
-                        // 清理临时目录
-                        if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true);
+                    }
+                    catch (Exception ex)
+                    {
+                        // Only this pack's backup fails; the other packs are still backed up.
+                        Logger.Error(ex, $"备份失败: {packName}");
                     }
                     finally
                     {
@@ -149,6 +160,8 @@ namespace MinecraftServerManager.Services
                             Logger.Info("备份完成: 执行 save-on（恢复写入）...");
                             _serverService.SendCommand("save-on");
                         }
+                        // 清理临时目录
+                        try { if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true); } catch { }
                     }
 
                     // 清理旧备份
@@ -168,6 +181,10 @@ namespace MinecraftServerManager.Services
             catch (Exception ex)
             {
                 Logger.Error(ex, "备份失败");
+            }
+            finally
+            {
+                _backupLock.Release();
             }
         }
 
@@ -219,9 +236,14 @@ namespace MinecraftServerManager.Services
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
                 using var proc = Process.Start(psi);
-                // Waits at most 60 seconds. If xcopy is still running, reading ExitCode throws,
-                // and the catch reports failure.
-                proc!.WaitForExit(60000);
+                // Waits at most 60 seconds. An xcopy still running then is killed, so it writes
+                // nothing more into a folder the caller goes on to zip or delete, and fails.
+                if (!proc!.WaitForExit(60000))
+                {
+                    proc.Kill();
+                    proc.WaitForExit();
+                    return false;
+                }
                 return proc.ExitCode == 0;
             }
             catch (Exception ex)
@@ -256,20 +278,20 @@ namespace MinecraftServerManager.Services
                 await Task.Delay(8000);
                 if (_serverService.IsRunning) { await _serverService.StopServer(); await Task.Delay(3000); }
             }
+            var tempDir = Path.Combine(Path.GetTempPath(), $"mc_rollback_{Guid.NewGuid():N}");
             try
             {
-                // The current worlds are deleted before the zip is extracted, so a bad or missing
-                // zip leaves the pack with no world folders.
+                // The zip is extracted before the current worlds are deleted, so a bad or missing
+                // zip leaves the worlds as they are.
+                Directory.CreateDirectory(tempDir);
+                System.IO.Compression.ZipFile.ExtractToDirectory(backupFile, tempDir);
+                Logger.Info("已解压备份");
                 var worldDirs = new[] { "world", "world_nether", "world_the_end" };
                 foreach (var wd in worldDirs)
                 {
                     var wp = Path.Combine(packPath, wd);
                     if (Directory.Exists(wp)) { Directory.Delete(wp, true); Logger.Info($"已删除: {wd}"); }
                 }
-                var tempDir = Path.Combine(Path.GetTempPath(), $"mc_rollback_{Guid.NewGuid():N}");
-                Directory.CreateDirectory(tempDir);
-                System.IO.Compression.ZipFile.ExtractToDirectory(backupFile, tempDir);
-                Logger.Info("已解压备份");
                 foreach (var wd in worldDirs)
                 {
                     var src = Path.Combine(tempDir, wd);
@@ -277,9 +299,10 @@ namespace MinecraftServerManager.Services
                     {
                         var dst = Path.Combine(packPath, wd);
                         Logger.Info($"恢复 {wd}...");
-                        // The fallback's result is ignored, so a failed restore can still be
-                        // logged as restored.
-                        if (!CopyDirectorySafe(src, dst)) CopyDirectoryFallback(src, dst);
+                        // When both copies fail the rollback fails, and the server is not
+                        // restarted on a missing or partial world.
+                        if (!CopyDirectorySafe(src, dst) && !CopyDirectoryFallback(src, dst))
+                            throw new IOException($"无法恢复世界文件夹: {wd}");
                         Logger.Info($"已恢复: {wd}");
                     }
                 }
@@ -312,6 +335,7 @@ namespace MinecraftServerManager.Services
                 }
             }
             catch (Exception ex) { Logger.Error(ex, "回档失败"); throw; }
+            finally { try { if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true); } catch { } }
         }
 
         public void Dispose()

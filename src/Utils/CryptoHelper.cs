@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -82,9 +83,10 @@ namespace MinecraftServerManager.Utils
         private static byte[] GenerateKey(string password)
         {
             // PBKDF2 with a fixed salt and 10000 iterations; the same password always gives the
-            // same key. An empty or null password uses a fixed fallback.
+            // same key. An empty or null password is refused before any file is opened.
+            if (string.IsNullOrEmpty(password)) throw new ArgumentException("密码不能为空", nameof(password));
             using (var deriveBytes = new Rfc2898DeriveBytes(
-                string.IsNullOrEmpty(password) ? "CHANGE_ME_DEFAULT_KEY" : password,
+                password,
                 Salt,
                 10000))
             {

@@ -228,6 +228,7 @@ namespace MinecraftServerManager.Utils
                         var buffer = new byte[512];
                         var totalSize = memoryStream.Length;
                         var processedSize = 0L;
+                        string longName = null;
 
                         while (memoryStream.Position < memoryStream.Length)
                         {
@@ -239,8 +240,22 @@ namespace MinecraftServerManager.Utils
                             // blocks.
                             if (string.IsNullOrEmpty(header.FileName)) break;
 
+                            // A GNU long-name entry ('L') or a pax header ('x') carries the full
+                            // path of the entry that follows in its data; it is not extracted.
+                            if (header.TypeFlag == 'L' || header.TypeFlag == 'x')
+                            {
+                                var data = new byte[header.FileSize];
+                                memoryStream.Read(data, 0, data.Length);
+                                memoryStream.Seek((512 - (header.FileSize % 512)) % 512, SeekOrigin.Current);
+                                var text = Encoding.UTF8.GetString(data);
+                                longName = header.TypeFlag == 'L' ? text.TrimEnd('\0') : System.Text.RegularExpressions.Regex.Match(text, @"(?m)^\d+ path=(.*)$").Groups[1].Value;
+                                continue;
+                            }
+                            if (!string.IsNullOrEmpty(longName)) header.FileName = longName;
+                            longName = null;
+
                             // Directories and other non-file types still get their parent
-                            // directory created here, but their data is not read.
+                            // directory created here; their data is skipped below.
                             var fullPath = ResolveEntryPath(outputFolder, header.FileName);
                             var directory = Path.GetDirectoryName(fullPath);
 
@@ -260,9 +275,10 @@ namespace MinecraftServerManager.Utils
                                     while (bytesToRead > 0)
                                     {
                                         var read = (int)Math.Min(bytesToRead, fileBuffer.Length);
-                                        // Stops the loop early by reading zero bytes when the
-                                        // stream ends, so a truncated archive yields a short file.
+                                        // A stream that ends before the declared size means a
+                                        // truncated archive, which fails the extraction.
                                         var actualRead = memoryStream.Read(fileBuffer, 0, read);
+                                        if (actualRead == 0) throw new EndOfStreamException($"tar文件数据不完整: {header.FileName}");
                                         fileStream.Write(fileBuffer, 0, actualRead);
                                         bytesToRead -= actualRead;
                                         processedSize += actualRead;
@@ -272,6 +288,12 @@ namespace MinecraftServerManager.Utils
                                 // 跳过padding
                                 var padding = (512 - (header.FileSize % 512)) % 512;
                                 memoryStream.Seek(padding, SeekOrigin.Current);
+                            }
+                            else
+                            {
+                                // Data of any other entry (a pax global header, a link name) is
+                                // skipped whole, padding included.
+                                memoryStream.Seek((header.FileSize + 511) / 512 * 512, SeekOrigin.Current);
                             }
 
                             // Progress counts only regular file bytes, so it may stay below 100
@@ -419,13 +441,15 @@ namespace MinecraftServerManager.Utils
 
         /// <summary>
         /// Reads the fixed POSIX tar header layout: name at 0 (100 bytes), mode, uid and gid at
-        /// 100, 108 and 116, size at 124 (12 bytes octal), type at 156.
+        /// 100, 108 and 116, size at 124 (12 bytes octal), type at 156, and in a ustar header the
+        /// prefix at 345 (155 bytes) that holds the front of a path longer than the name field.
+        /// Names are UTF-8.
         /// </summary>
         private static TarHeader ParseTarHeader(byte[] buffer)
         {
             var header = new TarHeader
             {
-                FileName = Encoding.ASCII.GetString(buffer, 0, 100).TrimEnd('\0'),
+                FileName = Encoding.UTF8.GetString(buffer, 0, 100).TrimEnd('\0'),
                 FileMode = Encoding.ASCII.GetString(buffer, 100, 8).TrimEnd('\0'),
                 OwnerID = Encoding.ASCII.GetString(buffer, 108, 8).TrimEnd('\0'),
                 GroupID = Encoding.ASCII.GetString(buffer, 116, 8).TrimEnd('\0')
@@ -444,6 +468,12 @@ namespace MinecraftServerManager.Utils
             }
 
             header.TypeFlag = (char)buffer[156];
+
+            var prefix = Encoding.UTF8.GetString(buffer, 345, 155).TrimEnd('\0');
+            if (prefix.Length > 0 && Encoding.ASCII.GetString(buffer, 257, 6) == "ustar\0")
+            {
+                header.FileName = prefix + "/" + header.FileName;
+            }
 
             return header;
         }

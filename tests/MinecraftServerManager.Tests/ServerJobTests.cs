@@ -150,6 +150,25 @@ namespace MinecraftServerManager.Tests
         }
 
         [Fact]
+        public async Task Backup_WorldThatCannotBeCopiedGivesNoZip_RollbackFromBrokenZipKeepsWorld()
+        {
+            TestApp.Start();
+            TestApp.Dir("Backup-world", "locked");
+            var world = Path.Combine(TestApp.Dir("Game", "locked"), "world");
+            Directory.CreateDirectory(world);
+            var levelDat = Path.Combine(world, "level.dat");
+            File.WriteAllText(levelDat, "level");
+            using (new FileStream(Path.Combine(world, "session.lock"), FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                await App.Backup.PerformBackup();
+            Assert.Empty(App.Backup.GetBackupList("locked"));
+
+            var broken = Path.Combine(App.AppDirectory, "Backup-world", "locked", "broken.zip");
+            File.WriteAllText(broken, "not a zip");
+            await Assert.ThrowsAsync<InvalidDataException>(() => App.Backup.Rollback(broken, "locked"));
+            Assert.Equal("level", File.ReadAllText(levelDat));
+        }
+
+        [Fact]
         public async Task Backup_SavedMaxBackupsReachesBackupService_PruningKeepsNewest()
         {
             TestApp.Start(s => s.BackupConfig.MaxBackups = 1);

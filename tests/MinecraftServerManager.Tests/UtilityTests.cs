@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using MinecraftServerManager.Services;
 using MinecraftServerManager.Utils;
 using Xunit;
@@ -102,12 +103,36 @@ namespace MinecraftServerManager.Tests
             if (archive.EndsWith(".7z")) Assert.Equal(100, progress);
         }
 
+        [Theory]
+        [InlineData("ustar.tar.gz")]
+        [InlineData("pax.tar.gz")]
+        [InlineData("gnu.tar.gz")]
+        public void TarGz_LongAndUtf8NamesOfUstarPaxAndGnuHeaders_ExtractToTheirPaths(string archive)
+        {
+            var output = Path.Combine(TestApp.Dir("archive-work"), "out");
+            ZipHelper.ExtractTarGz(Data(archive), output);
+            Assert.Equal(new[]
+            {
+                "a_rather_long_folder_name_for_the_prefix_field_of_the_ustar_header/and_another_long_folder_name_here_too/file_with_a_name.txt=deep\n",
+                "top.txt=top\n", "名字.txt=内容\n"
+            }.OrderBy(x => x).ToArray(), Tree(output));
+        }
+
+        [Fact]
+        public async Task TarGz_FileDataCutShort_FailsWithoutHanging()
+        {
+            var extract = Task.Run(() => ZipHelper.ExtractTarGz(Data("truncated.tar.gz"), Path.Combine(TestApp.Dir("archive-work"), "out")));
+            Assert.Same(extract, await Task.WhenAny(extract, Task.Delay(10000)));
+            await Assert.ThrowsAsync<EndOfStreamException>(() => extract);
+        }
+
         [Fact]
         public void Crypto_SamePasswordRestores_WrongPasswordDoesNot()
         {
             var plain = Path.Combine(TestApp.Dir("archive-work"), "plain.txt");
             Directory.CreateDirectory(Work);
             File.WriteAllText(plain, "rcon.password=秘密");
+            Assert.Throws<ArgumentException>(() => CryptoHelper.EncryptFile(plain, plain + ".enc", ""));
             CryptoHelper.EncryptFile(plain, plain + ".enc", "pass-1");
             Assert.NotEqual(File.ReadAllBytes(plain), File.ReadAllBytes(plain + ".enc").Skip(16).ToArray());
 
