@@ -53,15 +53,11 @@ namespace MinecraftServerManager.Services
         /// </summary>
         public static void SaveDeviceList(System.Collections.Generic.List<string> devices)
         {
-            try
-            {
-                EnsureFileExists();
-                // A null list is written as an empty JSON array. Write errors are silently
-                // ignored.
-                var json = JsonConvert.SerializeObject(devices ?? new System.Collections.Generic.List<string>(), Newtonsoft.Json.Formatting.Indented);
-                File.WriteAllText(AuthFilePath, json);
-            }
-            catch { }
+            EnsureFileExists();
+            // A null list is written as an empty JSON array. Write errors reach the caller, so a
+            // change that was not saved is not taken for saved.
+            var json = JsonConvert.SerializeObject(devices ?? new System.Collections.Generic.List<string>(), Newtonsoft.Json.Formatting.Indented);
+            File.WriteAllText(AuthFilePath, json);
         }
     }
 }

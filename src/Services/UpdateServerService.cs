@@ -191,6 +191,7 @@ namespace MinecraftServerManager.Services
                 {
                     _config.UpdateServerUrl = input;
                     _config.UseHttps = httpsRadio.IsChecked == true;
+                    _config.Enabled = true;
                     SaveConfig();
                     saved = true;
                 }
@@ -205,7 +206,8 @@ namespace MinecraftServerManager.Services
         public void StartAutoCheck()
         {
             StopAutoCheck();
-            if (string.IsNullOrEmpty(_config.UpdateServerUrl)) return;
+            // Checking is off when the first-run window saved it off, even with an address kept.
+            if (!_config.Enabled || string.IsNullOrEmpty(_config.UpdateServerUrl)) return;
             _checkTimer = new System.Timers.Timer(1 * 60 * 60 * 1000);
             _checkTimer.Elapsed += async (s, e) => await CheckForUpdates();
             _checkTimer.AutoReset = true; _checkTimer.Start();
@@ -241,8 +243,9 @@ namespace MinecraftServerManager.Services
                 var protocol = _config.UseHttps ? "https" : "http";
                 downloadUrl = $"{protocol}://{_config.UpdateServerUrl}/{downloadUrl.TrimStart('/')}";
             }
+            // An error status (404, 500) fails the download; its body is never saved as the update.
             using (var response = await _httpClient.GetAsync(downloadUrl))
-            using (var stream = await response.Content.ReadAsStreamAsync())
+            using (var stream = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
             using (var fileStream = new FileStream(filePath, FileMode.Create))
                 await stream.CopyToAsync(fileStream);
             _config.DownloadedUpdates.Add(new Models.DownloadedUpdate { Version = updateInfo.Version, FilePath = filePath, DownloadTime = DateTime.Now, Installed = false });
@@ -274,7 +277,8 @@ namespace MinecraftServerManager.Services
                 + "del \"%~f0\"", Encoding.Default);
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = updateScript, UseShellExecute = true, CreateNoWindow = true });
             _config.CurrentVersion = version; SaveConfig();
-            Application.Current.Shutdown();
+            // Runs on a thread-pool thread (Task.Run in DownloadUpdate); Shutdown belongs to the UI thread.
+            Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
         }
 
         private static string EscapeForBatch(string value) => value?.Replace("%", "%%");

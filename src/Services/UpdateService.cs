@@ -14,7 +14,7 @@ namespace MinecraftServerManager.Services
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
             _httpClient.DefaultRequestHeaders.Add("User-Agent", "MinecraftServerManager/1.0");
-            try { var v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version; CurrentVersion = $"{v.Major}.{v.Minor}"; }
+            try { var v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version; CurrentVersion = v.ToString(); }
             catch { }
         }
         public async Task<bool> CheckForUpdates()
@@ -23,7 +23,7 @@ namespace MinecraftServerManager.Services
             {
                 var response = await _httpClient.GetStringAsync($"https://api.version-service.example/version/latest?current={CurrentVersion}");
                 var result = JsonConvert.DeserializeObject<UpdateResponse>(response);
-                return result != null && result.Code == 0 && result.Data != null && result.Data.LatestVersion != CurrentVersion;
+                return result != null && result.Code == 0 && result.Data != null && new Version(result.Data.LatestVersion) > new Version(CurrentVersion);
             }
             catch { return false; }
         }

@@ -189,7 +189,9 @@ namespace MinecraftServerManager.Services
                     }
                 }
             }
-            catch (Exception ex) { Logger.Error(ex, "Web 请求处理异常"); response.StatusCode = 500; response.Close(); }
+            // The response may already be sent or closed (a client gone, a request the listener
+            // answered itself); then there is no status left to set.
+            catch (Exception ex) { Logger.Error(ex, "Web 请求处理异常"); try { response.StatusCode = 500; response.Close(); } catch { } }
         }
 
         private bool IsAuthenticated(HttpListenerRequest request, out string sessionId)
@@ -394,13 +396,13 @@ namespace MinecraftServerManager.Services
         private void HandleApiWhitelist(HttpListenerRequest request, HttpListenerResponse response)
         {
             if (request.HttpMethod == "GET") { SendJson(response, GetWhitelistFunc?.Invoke() ?? new List<WhitelistService.WhitelistPlayer>()); }
-            else if (request.HttpMethod == "POST") { using (var reader = new StreamReader(request.InputStream, request.ContentEncoding)) { var data = JsonConvert.DeserializeAnonymousType(reader.ReadToEnd(), new { action = "", playerName = "" }); if (data == null) return; if (data.action == "add") { AddWhitelistFunc?.Invoke(data.playerName); } else if (data.action == "remove") { RemoveWhitelistFunc?.Invoke(data.playerName); } SendJson(response, new { success = true }); } }
+            else if (request.HttpMethod == "POST") { using (var reader = new StreamReader(request.InputStream, request.ContentEncoding)) { var data = JsonConvert.DeserializeAnonymousType(reader.ReadToEnd(), new { action = "", playerName = "" }); if (data == null) { SendJson(response, new { success = false, message = "参数错误" }); return; } if (data.action == "add") { AddWhitelistFunc?.Invoke(data.playerName); } else if (data.action == "remove") { RemoveWhitelistFunc?.Invoke(data.playerName); } SendJson(response, new { success = true }); } }
         }
 
         private void HandleApiBanlist(HttpListenerRequest request, HttpListenerResponse response)
         {
             if (request.HttpMethod == "GET") { SendJson(response, GetBanlistFunc?.Invoke() ?? new List<BanlistService.BanUserEntry>()); }
-            else if (request.HttpMethod == "POST") { using (var reader = new StreamReader(request.InputStream, request.ContentEncoding)) { var data = JsonConvert.DeserializeAnonymousType(reader.ReadToEnd(), new { action = "", playerName = "", reason = "", duration = "" }); if (data == null) return; if (data.action == "add") { AddBanFunc?.Invoke(data.playerName, data.reason, data.duration); } else if (data.action == "remove") { UnbanFunc?.Invoke(data.playerName); } SendJson(response, new { success = true }); } }
+            else if (request.HttpMethod == "POST") { using (var reader = new StreamReader(request.InputStream, request.ContentEncoding)) { var data = JsonConvert.DeserializeAnonymousType(reader.ReadToEnd(), new { action = "", playerName = "", reason = "", duration = "" }); if (data == null) { SendJson(response, new { success = false, message = "参数错误" }); return; } if (data.action == "add") { AddBanFunc?.Invoke(data.playerName, data.reason, data.duration); } else if (data.action == "remove") { UnbanFunc?.Invoke(data.playerName); } SendJson(response, new { success = true }); } }
         }
 
         private void HandleApiMods(HttpListenerRequest request, HttpListenerResponse response)

@@ -187,8 +187,8 @@ namespace MinecraftServerManager.Views
                         ? maxBackups : 50);
             // 保存更新检查设置到 steup.json（UpdateServerService 读取的文件）
             localChecked = this.UpdateEnableBox.IsChecked;
-            // The update file is written only when checking is enabled and a server is given;
-            // otherwise the existing file is left untouched.
+            // The update file gets the server when checking is enabled and a server is given;
+            // otherwise an existing file is kept with checking turned off.
             if (localChecked == true && !String.IsNullOrEmpty(this.UpdateServerBox.Text.Trim()))
             {
                 string serverUrl = this.UpdateServerBox.Text.Trim();
@@ -199,6 +199,12 @@ namespace MinecraftServerManager.Views
                 updateConfig.Enabled = true;
                 updateConfig.UpdateServerUrl = serverUrl;
                 updateConfig.UseHttps = this.HttpsRadio.IsChecked == true;
+                MinecraftServerManager.Services.UpdateServerService.SaveConfigStatic(updateConfig);
+            }
+            else if (MinecraftServerManager.Services.UpdateServerService.ConfigExists())
+            {
+                var updateConfig = MinecraftServerManager.Services.UpdateServerService.LoadConfigStatic();
+                updateConfig.Enabled = false;
                 MinecraftServerManager.Services.UpdateServerService.SaveConfigStatic(updateConfig);
             }
             this.Saved = true;
