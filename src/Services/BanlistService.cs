@@ -20,6 +20,11 @@ namespace MinecraftServerManager.Services
         private Func<bool> _isServerRunning;
         private Func<string, bool> _sendCommand;
         private Action<string> _onUnbanLog;
+        /// <summary>
+        /// Set when banuser.json exists but could not be read; the file is then never written, so
+        /// the bans it holds are not replaced by the empty list used in their place.
+        /// </summary>
+        private bool _fileUnreadable;
 
         public class BanUserEntry
         {
@@ -139,10 +144,10 @@ namespace MinecraftServerManager.Services
                 }
             }
 
-            // Any earlier ban for this name is dropped first, whatever its case, so a player never
-            // has two entries; an old timer is replaced by ScheduleUnban only if the new ban is
-            // timed.
+            // Any earlier ban for this name is dropped first, whatever its case, with its timer, so
+            // a player never has two entries and an old timer never lifts the new ban.
             _banEntries.RemoveAll(b => b.PlayerName.Equals(playerName, StringComparison.OrdinalIgnoreCase));
+            CancelTimer(playerName);
 
             var entry = new BanUserEntry
             {
@@ -189,11 +194,13 @@ namespace MinecraftServerManager.Services
             // Any older timer for this player is stopped first; without this, the older timer
             // would still fire and act on an entry that has been replaced.
             CancelTimer(entry.PlayerName);
-            var timer = new Timer(remaining.TotalMilliseconds);
+            // A timer waits at most int.MaxValue ms (about 24.8 days); a later expiry, such as a
+            // 30-day ban, is reached in steps, each one scheduling the rest.
+            var timer = new Timer(Math.Min(remaining.TotalMilliseconds, int.MaxValue));
             timer.AutoReset = false;
             // Elapsed fires on a thread-pool thread, so ExecuteUnban changes _banEntries and
             // writes the file off the UI thread.
-            timer.Elapsed += (s, e) => ExecuteUnban(entry);
+            timer.Elapsed += (s, e) => { if (remaining.TotalMilliseconds > int.MaxValue) ScheduleUnban(entry); else ExecuteUnban(entry); };
             timer.Start();
             // Timers are keyed by the lower-cased name so that CancelTimer finds the timer for any
             // casing of the same player.
@@ -248,16 +255,22 @@ namespace MinecraftServerManager.Services
                 {
                     string json = File.ReadAllText(_banUserPath);
                     // A file that holds "null" gives null from the deserializer, so an empty list
-                    // is used instead; a read or parse error also gives an empty list.
+                    // is used instead; a read or parse error also gives an empty list, and the
+                    // file is left as it is.
                     return JsonConvert.DeserializeObject<List<BanUserEntry>>(json) ?? new List<BanUserEntry>();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _fileUnreadable = true;
+                Logger.Error(ex, "读取封禁列表失败，banuser.json 将不会被覆盖");
+            }
             return new List<BanUserEntry>();
         }
 
         private void SaveBanUsers()
         {
+            if (_fileUnreadable) return;
             try
             {
                 string json = JsonConvert.SerializeObject(_banEntries, Formatting.Indented);
@@ -310,9 +323,9 @@ namespace MinecraftServerManager.Services
             mainGrid.RowDefinitions.Add(new RowDefinition());
             mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            // This count is set once when the dialog opens and does not change as bans are added
-            // or lifted.
-            mainGrid.Children.Add(new TextBlock { Text = $"黑名单玩家 ({_banEntries.Count} 人)", FontWeight = FontWeights.Bold, FontSize = 14, Margin = new Thickness(0, 0, 0, 8) });
+            // The count follows the list: each button that changes or reloads it sets it again.
+            var header = new TextBlock { Text = $"黑名单玩家 ({_banEntries.Count} 人)", FontWeight = FontWeights.Bold, FontSize = 14, Margin = new Thickness(0, 0, 0, 8) };
+            mainGrid.Children.Add(header);
 
             var listBox = new ListBox { Height = 220 };
             RefreshBanListFromEntries(listBox);
@@ -441,6 +454,7 @@ namespace MinecraftServerManager.Services
 
                 sendCommand?.Invoke($"ban {name} {reason}");
                 RefreshBanListFromEntries(listBox);
+                header.Text = $"黑名单玩家 ({_banEntries.Count} 人)";
                 nameBox.Clear();
                 reasonBox.Text = "违反服务器规则";
             };
@@ -467,10 +481,11 @@ namespace MinecraftServerManager.Services
 
                     sendCommand?.Invoke($"pardon {name}");
                     RefreshBanListFromEntries(listBox);
+                    header.Text = $"黑名单玩家 ({_banEntries.Count} 人)";
                 }
             };
 
-            refreshBtn.Click += (s, e) => RefreshBanListFromEntries(listBox);
+            refreshBtn.Click += (s, e) => { RefreshBanListFromEntries(listBox); header.Text = $"黑名单玩家 ({_banEntries.Count} 人)"; };
 
             win.Content = mainGrid;
             win.ShowDialog();

@@ -196,7 +196,7 @@ namespace MinecraftServerManager.Services
                 var json = profileData.ToString(Formatting.Indented);
                 System.IO.File.WriteAllText(System.IO.Path.Combine(playerFolder, "profile.json"), json, Encoding.UTF8);
             }
-            catch { }
+            catch (Exception ex) { Logger.Error(ex, $"保存玩家档案失败: {profile.PlayerName}"); }
         }
 
         private void LoadAllProfiles()

@@ -73,7 +73,9 @@ namespace MinecraftServerManager.Services
             // players is the one list shared by all three button handlers; they mutate it in place
             // and write it back, so the dialog never re-reads the file except on refresh.
             string wlPath = Path.Combine(modpackPath, "whitelist.json");
-            List<WhitelistPlayer> players = LoadWhitelist(wlPath);
+            List<WhitelistPlayer> players;
+            try { players = LoadWhitelist(wlPath); }
+            catch (Exception ex) { MessageBox.Show($"读取白名单失败: {ex.Message}", "错误"); return; }
 
             var win = new Window
             {
@@ -181,6 +183,7 @@ namespace MinecraftServerManager.Services
                 SaveWhitelist(wlPath, players);
                 sendCommand?.Invoke($"whitelist add {name}");
                 listBox.Items.Add(name);
+                header.Text = $"白名单玩家 ({players.Count} 人)";
                 nameBox.Clear();
                 MessageBox.Show($"玩家 {name} 已添加到白名单", "成功");
             };
@@ -205,6 +208,7 @@ namespace MinecraftServerManager.Services
                     // SelectedIndex is read again after the confirmation box; with a modal confirm
                     // it is still the item named above.
                     listBox.Items.RemoveAt(listBox.SelectedIndex);
+                    header.Text = $"白名单玩家 ({players.Count} 人)";
                 }
             };
 
@@ -214,13 +218,17 @@ namespace MinecraftServerManager.Services
                 // file as it is on disk at that moment, which may not yet reflect what the server
                 // writes after reloading.
                 sendCommand?.Invoke("whitelist reload");
+                List<WhitelistPlayer> reloaded;
+                try { reloaded = LoadWhitelist(wlPath); }
+                catch (Exception ex) { MessageBox.Show($"读取白名单失败: {ex.Message}", "错误"); return; }
                 players.Clear();
-                players.AddRange(LoadWhitelist(wlPath));
+                players.AddRange(reloaded);
                 listBox.Items.Clear();
                 foreach (var p in players)
                 {
                     listBox.Items.Add(p.Name);
                 }
+                header.Text = $"白名单玩家 ({players.Count} 人)";
                 MessageBox.Show("白名单已刷新", "提示");
             };
 
@@ -229,8 +237,8 @@ namespace MinecraftServerManager.Services
         }
 
         /// <summary>
-        /// Any read or parse failure, a missing file, or JSON null all yield an empty list, so a
-        /// corrupt file looks the same as an empty whitelist.
+        /// A missing file or JSON null yield an empty list. A read or parse failure is logged and
+        /// rethrown, so a corrupt file is never taken for an empty whitelist and saved over.
         /// </summary>
         public List<WhitelistPlayer> LoadWhitelist(string path)
         {
@@ -247,6 +255,7 @@ namespace MinecraftServerManager.Services
             catch (Exception ex)
             {
                 Logger.Error(ex, "加载白名单失败");
+                throw;
             }
             return new List<WhitelistPlayer>();
         }

@@ -41,6 +41,7 @@ namespace MinecraftServerManager.Tests
         [InlineData("2h", 120)]
         [InlineData("90", 90)]
         [InlineData("1d", 1440)]
+        [InlineData("30d", 43200)]
         [InlineData("0", 0)]
         [InlineData("forever", 0)]
         [InlineData("two hours", 0)]
@@ -72,6 +73,12 @@ namespace MinecraftServerManager.Tests
             App.Banlist.Unban("ALEX");
             Assert.DoesNotContain(App.Banlist.GetBanEntries(), b => b.PlayerName.Equals("alex", StringComparison.OrdinalIgnoreCase));
             Assert.DoesNotContain("alex", File.ReadAllText(Path.Combine(App.AppDirectory, "banuser.json")), StringComparison.OrdinalIgnoreCase);
+
+            const string unreadable = "[{\"PlayerName\": \"Kept\", \"Expires\": \"forever\"";
+            File.WriteAllText(Path.Combine(App.AppDirectory, "banuser.json"), unreadable);
+            TestApp.Restart();
+            App.Banlist.AddBan("New", "n", "forever");
+            Assert.Equal(unreadable, File.ReadAllText(Path.Combine(App.AppDirectory, "banuser.json")));
         }
 
         [Theory]

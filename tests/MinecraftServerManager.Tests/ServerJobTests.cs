@@ -219,16 +219,21 @@ namespace MinecraftServerManager.Tests
             TestApp.Start();
             TestApp.LayOutPack(Pack);
             var bannedPlayers = Path.Combine(App.AppDirectory, "Game", Pack, "banned-players.json");
-            File.WriteAllText(bannedPlayers, "[{\"name\": \"Griefer\", \"reason\": \"griefing\", \"expires\": \"forever\"}]");
+            File.WriteAllText(bannedPlayers, "[{\"name\": \"Griefer\", \"reason\": \"griefing\", \"expires\": \"forever\"}, {\"name\": \"Timed\", \"reason\": \"x\", \"expires\": \"forever\"}]");
+            var timedExpiry = DateTime.Now.AddSeconds(8);
             File.WriteAllText(Path.Combine(App.AppDirectory, "banuser.json"), JsonConvert.SerializeObject(new[]
             {
-                new BanlistService.BanUserEntry { PlayerName = "Griefer", Reason = "griefing", Created = "2020-01-01 00:00:00", Expires = DateTime.Now.AddMinutes(-5).ToString("yyyy-MM-dd HH:mm:ss") }
+                new BanlistService.BanUserEntry { PlayerName = "Griefer", Reason = "griefing", Created = "2020-01-01 00:00:00", Expires = DateTime.Now.AddMinutes(-5).ToString("yyyy-MM-dd HH:mm:ss") },
+                new BanlistService.BanUserEntry { PlayerName = "Timed", Reason = "x", Created = "2020-01-01 00:00:00", Expires = timedExpiry.ToString("yyyy-MM-dd HH:mm:ss") }
             }));
             TestApp.Restart();
+            App.Banlist.AddBan("Timed", "x", "forever");
             App.GetModpackConfig(Pack).JvmArgs = "-Xmx256M";
 
             await App.StartServer(Pack);
             TestApp.WaitFor(() => TestApp.ServerLog(Pack).Contains("Unbanned Griefer"));
+            await Task.Delay(timedExpiry.AddSeconds(2) - DateTime.Now);
+            Assert.DoesNotContain("Unbanned Timed", TestApp.ServerLog(Pack));
             Assert.DoesNotContain("Griefer", File.ReadAllText(bannedPlayers));
             Assert.DoesNotContain(App.Banlist.GetBanEntries(), b => b.PlayerName == "Griefer");
             Assert.DoesNotContain("Griefer", File.ReadAllText(Path.Combine(App.AppDirectory, "banuser.json")));

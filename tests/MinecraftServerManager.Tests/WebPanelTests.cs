@@ -79,6 +79,12 @@ namespace MinecraftServerManager.Tests
                 await Post(client, "/api/whitelist", "{\"action\":\"remove\",\"playerName\":\"Builder\"}");
                 TestApp.WaitFor(() => TestApp.ServerLog("standin").Contains("Removed Builder from the whitelist"));
                 Assert.Empty(await Get(client, "/api/whitelist"));
+
+                const string unreadable = "[{\"name\": \"Old\", \"uuid\": \"\"}, {\"name\": \"Other\"";
+                File.WriteAllText(Path.Combine(pack, "whitelist.json"), unreadable);
+                var add = await client.PostAsync(Url("/api/whitelist"), new StringContent("{\"action\":\"add\",\"playerName\":\"Builder\"}", Encoding.UTF8));
+                Assert.Equal(HttpStatusCode.InternalServerError, add.StatusCode);
+                Assert.Equal(unreadable, File.ReadAllText(Path.Combine(pack, "whitelist.json")));
             }
         }
 
