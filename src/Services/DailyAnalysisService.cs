@@ -18,6 +18,11 @@ namespace MinecraftServerManager.Services
         private readonly DiagnosticService _diagnosticService;
         private readonly EmailAlertService _emailService;
         private Timer? _reportTimer;
+        /// <summary>
+        /// Held by Stop and by a finished report's re-arming, so a timer that Stop has released is
+        /// never started again.
+        /// </summary>
+        private readonly object _timerLock = new object();
         private bool _enabled = false;
         private int _intervalHours = 6;
         private bool _includeServerLogs = true;
@@ -64,14 +69,15 @@ namespace MinecraftServerManager.Services
 
             // 先设一次性的定时器（第一次对齐到下一个整点）
             _reportTimer = new Timer(initialDelay);
-            // The handler captures the field, so it runs against whichever timer instance the
-            // field holds when the handler fires.
+            // The handler works on the timer that raised it, not on the field, which Stop or
+            // Dispose may clear while a report is being generated.
             _reportTimer.Elapsed += async (s, e) =>
             {
+                var timer = (Timer)s;
                 // The handler stops the timer first so a slow report cannot overlap the next tick;
                 // AutoReset is false anyway, so this only matters while the interval is being
                 // changed.
-                _reportTimer.Stop();
+                timer.Stop();
                 try
                 {
                     await GenerateAndSendReport();
@@ -82,9 +88,15 @@ namespace MinecraftServerManager.Services
                 }
                 finally
                 {
-                    // 之后的执行改为固定间隔
-                    _reportTimer.Interval = _intervalHours * 60 * 60 * 1000;
-                    _reportTimer.Start();
+                    // 之后的执行改为固定间隔, unless Stop or Dispose has released this timer meanwhile.
+                    lock (_timerLock)
+                    {
+                        if (_reportTimer == timer)
+                        {
+                            timer.Interval = _intervalHours * 60 * 60 * 1000;
+                            timer.Start();
+                        }
+                    }
                 }
             };
             // Each run is one-shot, so the next run is armed only after the current report
@@ -95,9 +107,12 @@ namespace MinecraftServerManager.Services
 
         public void Stop()
         {
-            _reportTimer?.Stop();
-            _reportTimer?.Dispose();
-            _reportTimer = null;
+            lock (_timerLock)
+            {
+                _reportTimer?.Stop();
+                _reportTimer?.Dispose();
+                _reportTimer = null;
+            }
         }
 
         /// <summary>
@@ -261,13 +276,13 @@ namespace MinecraftServerManager.Services
                     _emailService.Initialize(settings.EmailConfig);
                 }
 
-                // False when mail is not set up (no sender or no receivers): the report is then
-                // saved below like one whose send failed.
+                // False when mail is not set up (no sender or no receivers) or no recipient got it:
+                // the report is then saved below.
                 if (!await _emailService.SendAlertEmail(
                     $"服务器分析报告 - {DateTime.Now:yyyy-MM-dd HH:mm}",
                     body,
                     null))
-                    throw new InvalidOperationException("邮件未配置");
+                    throw new InvalidOperationException("邮件未配置或发送失败");
                 Logger.Info("===== 报告已通过邮件发送 =====");
             }
             catch (Exception emailEx)

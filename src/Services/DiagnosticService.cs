@@ -183,8 +183,11 @@ namespace MinecraftServerManager.Services
             foreach (var rule in _localRules)
             {
                 // The regex is compiled lazily on first use. An invalid pattern throws here, not
-                // at load time.
-                if (rule.CompiledRegex.IsMatch(errorLog))
+                // at load time; that rule is skipped and the others still match.
+                bool matched;
+                try { matched = rule.CompiledRegex.IsMatch(errorLog); }
+                catch (ArgumentException ex) { Logger.Warn(ex, $"错误规则无效，已跳过: {rule.Pattern}"); continue; }
+                if (matched)
                 {
                     matchedRules.Add(rule);
                     result.Diagnoses.Add($"【{rule.Category} - {rule.Severity}】\n{rule.Solution}");

@@ -34,6 +34,9 @@ namespace MinecraftServerManager.Services
             try
             {
                 _config = config;
+                // Sending stays off until this config passes the checks below, also when an
+                // earlier call had turned it on.
+                _isInitialized = false;
 
                 // A null config throws here, lands in the catch and leaves the service
                 // uninitialized, so every later send returns false.
@@ -83,6 +86,7 @@ namespace MinecraftServerManager.Services
             await _sendLock.WaitAsync();
             try
             {
+                var sent = false;
                 // 发送到每个收件人
                 foreach (var receiver in _config.Receivers)
                 {
@@ -93,15 +97,15 @@ namespace MinecraftServerManager.Services
                         Logger.Info($"正在发送邮件到: {receiver}...");
                         await SendEmailInternal(receiver, subject, body, attachmentPath);
                         Logger.Info($"告警邮件已发送至: {receiver}");
+                        sent = true;
                     }
                     catch (Exception ex)
                     {
                         Logger.Error(ex, $"发送邮件到 {receiver} 失败: {ex.Message}");
                     }
                 }
-                // True means the loop finished, not that any mail was delivered, because each
-                // per-recipient failure is caught above.
-                return true;
+                // True when at least one recipient's server accepted the mail.
+                return sent;
             }
             catch (Exception ex)
             {
@@ -157,8 +161,8 @@ namespace MinecraftServerManager.Services
             response = await ReadSmtpResponse(ssl);
             Logger.Info($"SMTP << {response}");
 
-            // Only the reply to the password is checked: 235 means the login worked. The replies
-            // to MAIL FROM, RCPT TO and DATA are logged but not checked.
+            // 235 means the login worked. MAIL FROM, RCPT TO, DATA and the message itself are
+            // checked the same way below, so a refused mail is never logged as sent.
             if (!response.StartsWith("235"))
             {
                 throw new Exception($"认证失败: {response}");
@@ -168,14 +172,17 @@ namespace MinecraftServerManager.Services
             await SendSmtpCommand(ssl, $"MAIL FROM:<{_config.SenderEmail}>");
             response = await ReadSmtpResponse(ssl);
             Logger.Info($"SMTP << {response}");
+            if (!response.StartsWith("250")) throw new Exception($"发件人被拒绝: {response}");
 
             await SendSmtpCommand(ssl, $"RCPT TO:<{toAddress}>");
             response = await ReadSmtpResponse(ssl);
             Logger.Info($"SMTP << {response}");
+            if (!response.StartsWith("25")) throw new Exception($"收件人被拒绝: {response}");
 
             await SendSmtpCommand(ssl, "DATA");
             response = await ReadSmtpResponse(ssl);
             Logger.Info($"SMTP << {response}");
+            if (!response.StartsWith("354")) throw new Exception($"DATA 被拒绝: {response}");
 
             // 构建邮件内容
             var messageId = $"{Guid.NewGuid():N}@minecraft-server-manager";
@@ -212,7 +219,8 @@ namespace MinecraftServerManager.Services
             // 附件部分
             if (!string.IsNullOrEmpty(attachmentPath) && File.Exists(attachmentPath))
             {
-                var fileName = Path.GetFileName(attachmentPath);
+                // RFC 2047 like the Subject, so a name in Chinese survives the ASCII writer.
+                var fileName = $"=?UTF-8?B?{Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Path.GetFileName(attachmentPath)))}?=";
                 var fileBytes = File.ReadAllBytes(attachmentPath);
                 message.AppendLine($"--{boundary}");
                 message.AppendLine($"Content-Type: application/octet-stream; name=\"{fileName}\"");
@@ -234,6 +242,7 @@ namespace MinecraftServerManager.Services
             await SendSmtpCommand(ssl, message.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n"));
             response = await ReadSmtpResponse(ssl);
             Logger.Info($"SMTP << {response}");
+            if (!response.StartsWith("250")) throw new Exception($"邮件被拒绝: {response}");
 
             await SendSmtpCommand(ssl, "QUIT");
             response = await ReadSmtpResponse(ssl);

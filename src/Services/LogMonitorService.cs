@@ -72,11 +72,11 @@ namespace MinecraftServerManager.Services
         public void SetPatrolConfig(int intervalMinutes, int errorThreshold)
         {
             _errorThreshold = errorThreshold;
-            _patrolTimer?.Stop();
+            _patrolTimer?.Dispose();
             if (intervalMinutes > 0)
             {
-                // Minutes to milliseconds, for example 5 -> 300000. The old timer is only stopped,
-                // not disposed, and it keeps its handler.
+                // Minutes to milliseconds, for example 5 -> 300000. The old timer is disposed
+                // above, which also stops it.
                 _patrolTimer = new System.Timers.Timer(intervalMinutes * 60000);
                 _patrolTimer.Elapsed += async (s, e) => await PatrolCheck();
                 _patrolTimer.AutoReset = true;
@@ -88,6 +88,10 @@ namespace MinecraftServerManager.Services
         {
             try
             {
+                // Only a run of at least ErrorThreshold flagged lines in a row is diagnosed and
+                // alerted; on a healthy server every plain line ends such a run.
+                if (_consecutiveErrors < _errorThreshold) return;
+                _consecutiveErrors = 0;
                 var ctx = GetCrashContext();
                 if (!string.IsNullOrEmpty(ctx))
                 {
@@ -231,8 +235,10 @@ namespace MinecraftServerManager.Services
 
             _consecutiveErrors++;
 
-            // 生成错误指纹（前100字符）
-            var errorKey = line.Length > 100 ? line.Substring(0, 100) : line;
+            // 生成错误指纹（前100字符）, without a time stamp in front such as "[10:00:01] " or
+            // "[14Dec2026 10:00:01.123] ", so a repeat of the same error gets the same key.
+            var keyLine = System.Text.RegularExpressions.Regex.Replace(line, @"^\[[^\]]*\d{1,2}:\d{2}:\d{2}[^\]]*\]\s*", "");
+            var errorKey = keyLine.Length > 100 ? keyLine.Substring(0, 100) : keyLine;
 
             // 检查静默期: a line with the same fingerprint alerts at most once in
             // LogConfig.AlertQuietMinutes. Checked before the await, so a line that repeats right
@@ -243,8 +249,10 @@ namespace MinecraftServerManager.Services
             // 获取上下文日志（最近60行）
             var ctx = GetCrashContext();
 
-            // 使用诊断服务分析
-            var diag = await _diagnosticService.DiagnoseCrash(ctx);
+            // 使用诊断服务分析; a failing diagnosis is logged, and nothing escapes this async void.
+            DiagnosticService.DiagnosticResult diag;
+            try { diag = await _diagnosticService.DiagnoseCrash(ctx); }
+            catch (Exception ex) { Logger.Error(ex, "崩溃诊断失败"); return; }
             SaveBugLog(line, ctx, diag);
 
 
@@ -266,7 +274,8 @@ namespace MinecraftServerManager.Services
             {
                 var dir = Path.Combine(App.LogsDirectory, "bug-log", DateTime.Now.ToString("yyyy-MM-dd"));
                 Directory.CreateDirectory(dir);
-                var path = Path.Combine(dir, DateTime.Now.ToString("HHmmss") + ".log");
+                // Milliseconds in the name, so two lines handled within one second keep both logs.
+                var path = Path.Combine(dir, DateTime.Now.ToString("HHmmss_fff") + ".log");
                 var content = "Time: " + DateTime.Now.ToString() + "\nSeverity: " + diag.Severity + "\n\nError:\n" + err + "\n\nContext:\n" + ctx + "\n\nDiagnosis:\n" + string.Join("\n", diag.Diagnoses);
                 File.WriteAllText(path, content);
             }

@@ -33,15 +33,13 @@ namespace MinecraftServerManager.Services
         {
             try
             {
-                // Takes the first process named java, which may not be the server when several
-                // JVMs are running.
-                var proc = Process.GetProcessesByName("java").FirstOrDefault();
-                if (proc == null) return;
+                // The server's own java process, whatever other JVMs run beside it.
+                if (!_serverService.IsRunning) return;
 
                 // Bytes to MB; for example 6442450944 bytes -> 6144 MB -> 6.0 GB.
-                var workingSet = proc.WorkingSet64 / 1048576.0;
+                var workingSet = _serverService.WorkingSet / 1048576.0;
                 var usedGB = workingSet / 1024.0;
-                var privateBytes = proc.PrivateMemorySize64 / 1048576.0;
+                var privateBytes = _serverService.PrivateMemory / 1048576.0;
 
                 // With an 8 GB limit, a warning starts above 6.4 GB and the critical branch starts
                 // above 7.6 GB.
@@ -67,13 +65,8 @@ namespace MinecraftServerManager.Services
                             _serverService.SendCommand("save-all");
                             _serverService.SendCommand("memory");
                         }
-                        try
-                        {
-                            proc.Refresh();
-                            // Process类不提供强制GC的API
-                            // 保留日志记录，让Java进程自行管理
-                        }
-                        catch { }
+                        // Process类不提供强制GC的API
+                        // 保留日志记录，让Java进程自行管理
                         File.AppendAllText(warningFile, $"{DateTime.Now:HH:mm:ss} [强制GC] 已执行垃圾回收\n");
                     }
 

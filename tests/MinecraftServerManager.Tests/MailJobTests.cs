@@ -69,6 +69,26 @@ namespace MinecraftServerManager.Tests
             await Task.Delay(3000);
             Assert.Single(Mails());
             Assert.Single(Directory.GetFiles(bugLogs, "*.log", SearchOption.AllDirectories));
+
+            // The same error again a second later: its line differs only in the time stamp in front.
+            App.Server.SendCommand("say Exception: world tick failed");
+            await Task.Delay(1100);
+            App.Server.SendCommand("say Exception: world tick failed");
+            TestApp.WaitFor(() => Mails().Count == 2);
+            await Task.Delay(3000);
+            Assert.Equal(2, Mails().Count);
+        }
+
+        [Fact]
+        public async Task Patrol_OnAHealthyServer_GivesNoDiagnosisOrMail()
+        {
+            TestApp.Start(s => { MailTo(s); s.AIConfig.PatrolIntervalMinutes = 1; });
+            TestApp.LayOutPack("standin");
+            var bugLogs = TestApp.Dir("Logs", "bug-log");
+            await App.StartServer("standin");
+            await Task.Delay(65000);
+            Assert.False(Directory.Exists(bugLogs));
+            Assert.Empty(Mails());
         }
 
         [Fact]
@@ -110,6 +130,7 @@ namespace MinecraftServerManager.Tests
             TestApp.Start(s => MailTo(s, "wrong"));
             var send = App.Mail.SendAlertEmail("主题", "<p>正文</p>");
             Assert.Same(send, await Task.WhenAny(send, Task.Delay(10000)));
+            Assert.False(await send);
             Assert.Empty(Mails());
 
             TestApp.Start(s => { MailTo(s); s.EmailConfig.Receivers.Clear(); });

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -203,13 +205,26 @@ namespace MinecraftServerManager.Tests
         }
 
         [Fact]
-        public async Task MemoryGuard_WarnsPastEightyPercentOfXmx()
+        public async Task MemoryGuard_WarnsPastEightyPercentOfXmx_OfTheServersOwnJava()
         {
             TestApp.Start();
             TestApp.Dir("Warning-log");
+            var warningLog = Path.Combine(App.AppDirectory, "Warning-log", DateTime.Now.ToString("yyyy-MM-dd") + ".log");
+            // Another java, started first and with its whole 600 MB heap touched: over 80% of the pack's -Xmx512M.
+            TestApp.LayOutPack("other");
+            using (var other = Process.Start(new ProcessStartInfo("java", "-Xms600M -XX:+AlwaysPreTouch -jar server.jar nogui")
+                { WorkingDirectory = Path.Combine(App.AppDirectory, "Game", "other"), UseShellExecute = false, RedirectStandardInput = true }))
+            {
+                TestApp.LayOutPack(Pack, "-Xmx512M");
+                await App.StartServer(Pack);
+                await Task.Delay(12000);
+                other.Kill();
+                Assert.False(File.Exists(warningLog));
+            }
+            await App.StopServer();
+
             TestApp.LayOutPack(Pack, "-Xmx16M");
             await App.StartServer(Pack);
-            var warningLog = Path.Combine(App.AppDirectory, "Warning-log", DateTime.Now.ToString("yyyy-MM-dd") + ".log");
             TestApp.WaitFor(() => File.Exists(warningLog) && TestApp.ReadShared(warningLog).Contains("内存警告 #1"), 25);
         }
 
