@@ -203,9 +203,8 @@ namespace MinecraftServerManager.Services
             refreshButton.Click += (s, e) =>
             {
                 RefreshModList(listBox, modsPath, modFiles);
-                // Refreshing clears the change flag, so mods renamed before a refresh no longer
-                // trigger the restart prompt when the window closes.
-                hasModifications = false;
+                // The change flag stays: mods renamed before a refresh still need the restart that
+                // the prompt offers when the window closes.
                 statusText.Text = "列表已刷新";
                 statusText.Foreground = Brushes.Gray;
             };

@@ -37,6 +37,8 @@ namespace MinecraftServerManager.Services
 
             try
             {
+                // A connection left from before (dropped by the server) is released first.
+                Disconnect();
                 _tcpClient = new TcpClient();
                 _tcpClient.ReceiveTimeout = 5000;
                 _tcpClient.SendTimeout = 5000;
@@ -49,6 +51,8 @@ namespace MinecraftServerManager.Services
                 await _stream.FlushAsync();
 
                 var response = await ReadResponseAsync();
+                // A server may send an empty value packet (type 0) before the auth reply.
+                if (response != null && response.Type == 0) response = await ReadResponseAsync();
                 if (response == null)
                 {
                     Logger.Error("RCON握手失败：服务器未返回响应");
@@ -72,11 +76,11 @@ namespace MinecraftServerManager.Services
                 }
                 else
                 {
-                    // Any other reply is treated as connected, so IsConnected can be true without
-                    // confirmed authentication.
+                    // Any other reply leaves authentication unconfirmed, so the connection is not
+                    // used.
                     Logger.Warn($"RCON返回未知响应: RequestId={response.RequestId}, Type={response.Type}");
-                    _connected = true;
-                    return true;
+                    Disconnect();
+                    return false;
                 }
             }
             catch (Exception ex)
@@ -94,14 +98,17 @@ namespace MinecraftServerManager.Services
 
             try
             {
-                // Each command gets the next id, but the reply id is not compared, so a late reply
-                // could be taken for this command.
+                // Each command gets the next id; a reply with an older id, left from an earlier
+                // command, is read past rather than taken for this command's.
                 _requestId++;
                 byte[] packet = CreatePacket(2, command);
                 await _stream.WriteAsync(packet, 0, packet.Length);
                 await _stream.FlushAsync();
 
                 var response = await ReadResponseAsync();
+                while (response != null && response.RequestId != _requestId) response = await ReadResponseAsync();
+                // A failed read closes the connection too.
+                if (response == null) Disconnect();
                 return response?.Body;
             }
             catch (Exception ex)
@@ -199,10 +206,15 @@ namespace MinecraftServerManager.Services
             try
             {
                 byte[] header = new byte[12];
-                // A single read may return fewer than 12 bytes even if more are coming; that case
-                // is treated as no response.
-                int bytesRead = await _stream.ReadAsync(header, 0, 12);
-                if (bytesRead < 12) return null;
+                // The header may come in pieces, so reading goes on until all 12 bytes are in; a
+                // closed stream gives no response.
+                int bytesRead = 0;
+                while (bytesRead < 12)
+                {
+                    int read = await ReadAsync(header, bytesRead, 12 - bytesRead);
+                    if (read <= 0) return null;
+                    bytesRead += read;
+                }
 
                 int size = BitConverter.ToInt32(header, 0);
                 int requestId = BitConverter.ToInt32(header, 4);
@@ -219,7 +231,7 @@ namespace MinecraftServerManager.Services
                         int remaining = bodyLength;
                         while (remaining > 0)
                         {
-                            bytesRead = await _stream.ReadAsync(buffer, 0, Math.Min(buffer.Length, remaining));
+                            bytesRead = await ReadAsync(buffer, 0, Math.Min(buffer.Length, remaining));
                             // A closed stream ends the loop early and the partial body is still
                             // returned.
                             if (bytesRead <= 0) break;
@@ -228,7 +240,7 @@ namespace MinecraftServerManager.Services
                         }
 
                         byte[] trailer = new byte[2];
-                        await _stream.ReadAsync(trailer, 0, 2);
+                        await ReadAsync(trailer, 0, 2);
 
                         return new RconResponse
                         {
@@ -239,7 +251,7 @@ namespace MinecraftServerManager.Services
                     }
                 }
 
-                await _stream.ReadAsync(new byte[2], 0, 2);
+                await ReadAsync(new byte[2], 0, 2);
                 return new RconResponse { RequestId = requestId, Type = type, Body = "" };
             }
             catch (Exception ex)
@@ -247,6 +259,21 @@ namespace MinecraftServerManager.Services
                 Logger.Error(ex, "读取RCON响应失败");
                 return null;
             }
+        }
+
+        /// <summary>
+        /// NetworkStream.ReadAsync ignores ReceiveTimeout: a read still waiting when it has passed
+        /// closes the connection and fails, so a server that never answers cannot hang a caller.
+        /// </summary>
+        private async Task<int> ReadAsync(byte[] buffer, int offset, int count)
+        {
+            var read = _stream.ReadAsync(buffer, offset, count);
+            if (await Task.WhenAny(read, Task.Delay(_tcpClient.ReceiveTimeout)) != read)
+            {
+                Disconnect();
+                throw new TimeoutException("RCON响应超时");
+            }
+            return await read;
         }
 
         /// <summary>

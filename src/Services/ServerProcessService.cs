@@ -261,6 +261,11 @@ namespace MinecraftServerManager.Services
                 await Task.Delay(500);
             }
             
+            // StopServer during the wait has cleared the field: this start ends there.
+            if (_serverProcess == null)
+            {
+                throw new OperationCanceledException("Server stopped during startup");
+            }
             if (_serverProcess.HasExited)
             {
                 throw new Exception("Server crashed during startup, exit code: " + _serverProcess.ExitCode);
@@ -300,12 +305,12 @@ namespace MinecraftServerManager.Services
             // Sends stop, waits up to 60 seconds, then kills. The stop event fires before Dispose
             // because ExitCode can no longer be read after disposal.
             if (_serverProcess == null) return;
-            // A process that has already exited is only forgotten: OnServerStopped is not raised
-            // and the process is not disposed here.
-            if (_serverProcess.HasExited) { _serverProcess = null; return; }
+            // A process that has already exited is only released: OnServerStopped is not raised.
+            if (_serverProcess.HasExited) { _serverProcess.Dispose(); _serverProcess = null; return; }
             try { _serverProcess.StandardInput.WriteLine("stop"); } catch { }
             try { await Task.Run(() => _serverProcess!.WaitForExit(60000)); } catch { }
-            try { if (!_serverProcess.HasExited) _serverProcess.Kill(); } catch { }
+            // Kill only starts the end; the wait lets ExitCode be read for OnServerStopped.
+            try { if (!_serverProcess.HasExited) { _serverProcess.Kill(); _serverProcess.WaitForExit(); } } catch { }
             try { OnServerStopped?.Invoke(_serverProcess.ExitCode); } catch { }
             try { _serverProcess.Dispose(); } catch { }
             _serverProcess = null;

@@ -59,8 +59,8 @@ namespace MinecraftServerManager.Services
                 // 重置定时器
                 StopAll();
                 
-                // 启动有效的任务
-                foreach (var task in _tasks.Where(t => t.Enabled))
+                // 启动有效的任务; a disabled one only gets its next run time cleared.
+                foreach (var task in _tasks)
                 {
                     ScheduleTask(task);
                 }
@@ -115,14 +115,18 @@ namespace MinecraftServerManager.Services
             _onTaskUpdated?.Invoke();
 
             // One-shot timer; the handler schedules the next run itself, so each run recomputes
-            // the delay from the clock instead of keeping a fixed period.
-            var timer = new System.Timers.Timer(intervalMs) { AutoReset = false };
+            // the delay from the clock instead of keeping a fixed period. A timer waits at most
+            // int.MaxValue ms (about 24.8 days); a later run is reached in steps, and a wake
+            // before it only schedules the rest.
+            var early = intervalMs > int.MaxValue;
+            var timer = new System.Timers.Timer(Math.Min(intervalMs, int.MaxValue)) { AutoReset = false };
             var timerReference = timer;
 
             timer.Elapsed += (s, e) =>
             {
                 try
                 {
+                    if (early) return;
                     var command = task.Command.Trim().ToLower();
                     // A restart is passed to the callback and not sent to the console; it counts
                     // as run even when the server is stopped.
@@ -153,13 +157,15 @@ namespace MinecraftServerManager.Services
                 }
                 finally
                 {
+                    // Runs even after a failure or a skipped run, so the task keeps its schedule.
+                    // A "once" task whose time has passed gets a delay of 0 and stops here. Only
+                    // a timer still listed reschedules, under the lock: one that StopAll took out
+                    // (UpdateTasks, Reload, Dispose) has been replaced or stopped for good.
                     lock (_lockObject)
                     {
-                        _timers.Remove(timerReference);
+                        if (_timers.Remove(timerReference))
+                            ScheduleTask(task);
                     }
-                    // Runs even after a failure or a skipped run, so the task keeps its schedule.
-                    // A "once" task whose time has passed gets a delay of 0 and stops here.
-                    ScheduleTask(task);
                     // Disposed after rescheduling; a new timer object has already been created for
                     // the next run.
                     timerReference.Dispose();

@@ -123,6 +123,15 @@ namespace MinecraftServerManager.Tests
             Assert.False(status["new"]);
             App.TimedCommands.UpdateTasks(new List<TimedCommandConfig> { new TimedCommandConfig { Id = "keep", MaxExecutions = 3 } });
             Assert.False(App.TimedCommands.GetTaskExecutionStatus()["keep"]);
+
+            var far = DateTime.Now.AddDays(30);
+            App.TimedCommands.LoadTasks(new List<TimedCommandConfig>
+            {
+                new TimedCommandConfig { Id = "far", Command = "say far", ScheduleType = "Once", DailyTime = far.ToString("yyyy-MM-dd HH:mm:ss") },
+                new TimedCommandConfig { Id = "near", Command = "say near" },
+            });
+            Assert.All(App.TimedCommands.GetTasks(), t => Assert.NotNull(t.NextExecutionTime));
+            Assert.InRange(App.TimedCommands.GetTasks()[0].NextExecutionTime.Value, far.AddSeconds(-2), far.AddSeconds(2));
         }
     }
 }

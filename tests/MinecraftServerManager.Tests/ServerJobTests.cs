@@ -40,6 +40,12 @@ namespace MinecraftServerManager.Tests
             await App.StopServer();
             Assert.False(App.Server.IsRunning);
             Assert.Contains("Saving worlds", TestApp.ServerLog(Pack));
+
+            var start = App.StartServer(Pack);
+            await Task.Delay(100);
+            await App.StopServer();
+            // Ended by the stop (or, had the startup line come first, started and then stopped).
+            Assert.False(await Record.ExceptionAsync(() => start) is NullReferenceException);
         }
 
         [Fact]
@@ -107,6 +113,16 @@ namespace MinecraftServerManager.Tests
         public async Task Rcon_RightAndWrongPassword_ListsJoinedPlayer()
         {
             TestApp.Start();
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            using (var rcon = new RconService())
+            {
+                var connect = rcon.ConnectAsync("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port, "standin-rcon");
+                Assert.Same(connect, await Task.WhenAny(connect, Task.Delay(15000)));
+                Assert.False(await connect);
+            }
+            silent.Stop();
+
             var ports = TestApp.LayOutPack(Pack);
             await App.StartServer(Pack);
             using (var client = new TcpClient("127.0.0.1", ports.GamePort))
