@@ -3,8 +3,8 @@
 # machine's JDK (only when Server.java is newer), then writes under <dir>:
 #   Game/<pack>/server.jar, server.properties (RCON on), eula.txt
 #   runtime/java/java17/bin/java.exe, a stand-in for the bundled Java: a link to the machine's
-#   java (a link, not a script, so that Mono names the started process "java" and the memory
-#   guard finds it by name).
+#   java (a link, not a script, so that the started process is the JVM itself, whose memory the
+#   memory guard reads).
 # Usage: layout.sh <dir> [pack] [game-port] [rcon-port] [rcon-password]
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
