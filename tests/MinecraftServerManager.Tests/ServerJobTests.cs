@@ -184,6 +184,7 @@ namespace MinecraftServerManager.Tests
             File.WriteAllText(broken, "not a zip");
             await Assert.ThrowsAsync<InvalidDataException>(() => App.Backup.Rollback(broken, "locked"));
             Assert.Equal("level", File.ReadAllText(levelDat));
+            TestApp.Dir("Game", "locked");
         }
 
         [Fact]
@@ -237,6 +238,7 @@ namespace MinecraftServerManager.Tests
                 other.Kill();
                 Assert.False(File.Exists(warningLog));
             }
+            TestApp.Dir("Game", "other");
             await App.StopServer();
 
             TestApp.LayOutPack(Pack, "-Xmx16M");
