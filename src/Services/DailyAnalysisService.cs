@@ -67,8 +67,11 @@ namespace MinecraftServerManager.Services
 
             Logger.Info($"定时分析报告已启用，下次执行: {nextTime:yyyy-MM-dd HH:mm:ss}");
 
-            // 先设一次性的定时器（第一次对齐到下一个整点）
-            _reportTimer = new Timer(initialDelay);
+            // 先设一次性的定时器（第一次对齐到下一个整点）. A timer waits at most int.MaxValue ms
+            // (about 24.8 days); a longer wait, such as a 720-hour interval, is gone through in
+            // steps toward the due time.
+            var due = nextTime;
+            _reportTimer = new Timer(Math.Min(initialDelay, int.MaxValue));
             // The handler works on the timer that raised it, not on the field, which Stop or
             // Dispose may clear while a report is being generated.
             _reportTimer.Elapsed += async (s, e) =>
@@ -80,6 +83,8 @@ namespace MinecraftServerManager.Services
                 timer.Stop();
                 try
                 {
+                    // A step that ends short of the due time only re-arms for the rest.
+                    if (DateTime.Now < due.AddSeconds(-1)) return;
                     await GenerateAndSendReport();
                 }
                 catch (Exception ex)
@@ -93,7 +98,8 @@ namespace MinecraftServerManager.Services
                     {
                         if (_reportTimer == timer)
                         {
-                            timer.Interval = _intervalHours * 60 * 60 * 1000;
+                            if (DateTime.Now >= due.AddSeconds(-1)) due = DateTime.Now.AddHours(_intervalHours);
+                            timer.Interval = Math.Min((due - DateTime.Now).TotalMilliseconds, int.MaxValue);
                             timer.Start();
                         }
                     }
