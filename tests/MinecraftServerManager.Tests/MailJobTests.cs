@@ -118,7 +118,8 @@ namespace MinecraftServerManager.Tests
                 Assert.Contains($"整合包 {pack}: 1条异常[10:00:01] [Server thread/ERROR]: {pack} failed to tick\n", report);
             Assert.Contains("报告测试错误", report);
 
-            TestApp.Start();
+            // Mail not set; the report timer on, at an interval longer than a timer's 24.8 days.
+            TestApp.Start(s => { s.DailyReport.Enabled = true; s.DailyReport.IntervalHours = 720; });
             var reports = TestApp.Dir("Logs", "reports");
             await App.Reports.GenerateAndSendReport();
             Assert.Contains("服务器分析报告", File.ReadAllText(Directory.GetFiles(reports, "report_*.html").Single()));
