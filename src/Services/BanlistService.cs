@@ -323,12 +323,17 @@ namespace MinecraftServerManager.Services
             mainGrid.RowDefinitions.Add(new RowDefinition());
             mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            // The count follows the list: each button that changes or reloads it sets it again.
-            var header = new TextBlock { Text = $"黑名单玩家 ({_banEntries.Count} 人)", FontWeight = FontWeights.Bold, FontSize = 14, Margin = new Thickness(0, 0, 0, 8) };
+            // RefreshList redraws the list and its count together, at opening and after each button.
+            var header = new TextBlock { FontWeight = FontWeights.Bold, FontSize = 14, Margin = new Thickness(0, 0, 0, 8) };
             mainGrid.Children.Add(header);
 
             var listBox = new ListBox { Height = 220 };
-            RefreshBanListFromEntries(listBox);
+            void RefreshList()
+            {
+                RefreshBanListFromEntries(listBox);
+                header.Text = $"黑名单玩家 ({_banEntries.Count} 人)";
+            }
+            RefreshList();
             Grid.SetRow(listBox, 1);
             mainGrid.Children.Add(listBox);
 
@@ -453,8 +458,7 @@ namespace MinecraftServerManager.Services
                 SaveBanlist(blPath, banlist);
 
                 sendCommand?.Invoke($"ban {name} {reason}");
-                RefreshBanListFromEntries(listBox);
-                header.Text = $"黑名单玩家 ({_banEntries.Count} 人)";
+                RefreshList();
                 nameBox.Clear();
                 reasonBox.Text = "违反服务器规则";
             };
@@ -480,12 +484,11 @@ namespace MinecraftServerManager.Services
                     SaveBanlist(blPath, banlist);
 
                     sendCommand?.Invoke($"pardon {name}");
-                    RefreshBanListFromEntries(listBox);
-                    header.Text = $"黑名单玩家 ({_banEntries.Count} 人)";
+                    RefreshList();
                 }
             };
 
-            refreshBtn.Click += (s, e) => { RefreshBanListFromEntries(listBox); header.Text = $"黑名单玩家 ({_banEntries.Count} 人)"; };
+            refreshBtn.Click += (s, e) => RefreshList();
 
             win.Content = mainGrid;
             win.ShowDialog();

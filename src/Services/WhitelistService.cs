@@ -73,9 +73,15 @@ namespace MinecraftServerManager.Services
             // players is the one list shared by all three button handlers; they mutate it in place
             // and write it back, so the dialog never re-reads the file except on refresh.
             string wlPath = Path.Combine(modpackPath, "whitelist.json");
-            List<WhitelistPlayer> players;
-            try { players = LoadWhitelist(wlPath); }
-            catch (Exception ex) { MessageBox.Show($"读取白名单失败: {ex.Message}", "错误"); return; }
+            // Null, after telling the user, when the file can't be read: the dialog then changes
+            // nothing.
+            List<WhitelistPlayer> LoadOrTell()
+            {
+                try { return LoadWhitelist(wlPath); }
+                catch (Exception ex) { MessageBox.Show($"读取白名单失败: {ex.Message}", "错误"); return null; }
+            }
+            List<WhitelistPlayer> players = LoadOrTell();
+            if (players == null) return;
 
             var win = new Window
             {
@@ -99,6 +105,7 @@ namespace MinecraftServerManager.Services
                 Margin = new Thickness(0, 0, 0, 8)
             };
             grid.Children.Add(header);
+            void ShowCount() => header.Text = $"白名单玩家 ({players.Count} 人)";
 
             var listBox = new ListBox { Height = 280 };
             foreach (var p in players)
@@ -183,7 +190,7 @@ namespace MinecraftServerManager.Services
                 SaveWhitelist(wlPath, players);
                 sendCommand?.Invoke($"whitelist add {name}");
                 listBox.Items.Add(name);
-                header.Text = $"白名单玩家 ({players.Count} 人)";
+                ShowCount();
                 nameBox.Clear();
                 MessageBox.Show($"玩家 {name} 已添加到白名单", "成功");
             };
@@ -208,7 +215,7 @@ namespace MinecraftServerManager.Services
                     // SelectedIndex is read again after the confirmation box; with a modal confirm
                     // it is still the item named above.
                     listBox.Items.RemoveAt(listBox.SelectedIndex);
-                    header.Text = $"白名单玩家 ({players.Count} 人)";
+                    ShowCount();
                 }
             };
 
@@ -218,9 +225,8 @@ namespace MinecraftServerManager.Services
                 // file as it is on disk at that moment, which may not yet reflect what the server
                 // writes after reloading.
                 sendCommand?.Invoke("whitelist reload");
-                List<WhitelistPlayer> reloaded;
-                try { reloaded = LoadWhitelist(wlPath); }
-                catch (Exception ex) { MessageBox.Show($"读取白名单失败: {ex.Message}", "错误"); return; }
+                var reloaded = LoadOrTell();
+                if (reloaded == null) return;
                 players.Clear();
                 players.AddRange(reloaded);
                 listBox.Items.Clear();
@@ -228,7 +234,7 @@ namespace MinecraftServerManager.Services
                 {
                     listBox.Items.Add(p.Name);
                 }
-                header.Text = $"白名单玩家 ({players.Count} 人)";
+                ShowCount();
                 MessageBox.Show("白名单已刷新", "提示");
             };
 
