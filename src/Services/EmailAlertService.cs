@@ -210,10 +210,9 @@ namespace MinecraftServerManager.Services
             message.AppendLine("Content-Type: text/html; charset=\"utf-8\"");
             message.AppendLine("Content-Transfer-Encoding: base64");
             message.AppendLine();
-            var htmlBody = body;
             // The body is base64 with line breaks so every line stays ASCII and short. This also
             // means no body line can start with '.', so no dot-stuffing is needed.
-            message.AppendLine(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(htmlBody), Base64FormattingOptions.InsertLineBreaks));
+            message.AppendLine(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(body), Base64FormattingOptions.InsertLineBreaks));
             message.AppendLine();
 
             // 附件部分

@@ -283,7 +283,7 @@ namespace MinecraftServerManager.Services
                 return string.Format("{0}h {1}m", (int)duration.TotalHours, duration.Minutes);
             if (duration.TotalMinutes >= 1)
                 return string.Format("{0}m {1}s", (int)duration.TotalMinutes, duration.Seconds);
-            return string.Format("{0}s", (int)duration.Seconds);
+            return string.Format("{0}s", duration.Seconds);
         }
     }
 

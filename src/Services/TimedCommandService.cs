@@ -120,7 +120,6 @@ namespace MinecraftServerManager.Services
             // before it only schedules the rest.
             var early = intervalMs > int.MaxValue;
             var timer = new System.Timers.Timer(Math.Min(intervalMs, int.MaxValue)) { AutoReset = false };
-            var timerReference = timer;
 
             timer.Elapsed += (s, e) =>
             {
@@ -163,12 +162,12 @@ namespace MinecraftServerManager.Services
                     // (UpdateTasks, Reload, Dispose) has been replaced or stopped for good.
                     lock (_lockObject)
                     {
-                        if (_timers.Remove(timerReference))
+                        if (_timers.Remove(timer))
                             ScheduleTask(task);
                     }
                     // Disposed after rescheduling; a new timer object has already been created for
                     // the next run.
-                    timerReference.Dispose();
+                    timer.Dispose();
                 }
             };
 
@@ -176,7 +175,7 @@ namespace MinecraftServerManager.Services
 
             lock (_lockObject)
             {
-                _timers.Add(timerReference);
+                _timers.Add(timer);
             }
         }
 
