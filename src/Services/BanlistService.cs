@@ -499,7 +499,7 @@ namespace MinecraftServerManager.Services
             listBox.Items.Clear();
             foreach (var entry in _banEntries)
             {
-                string expired = entry.Expires == "forever" || string.IsNullOrEmpty(entry.Expires) ? "永久" : $"至 {entry.Expires}";
+                string expiry = entry.Expires == "forever" || string.IsNullOrEmpty(entry.Expires) ? "永久" : $"至 {entry.Expires}";
                 string status = "";
                 // Ban entries flagged as expired are those whose time has passed but that have not
                 // been pardoned yet, such as ones waiting for the server to start.
@@ -507,7 +507,7 @@ namespace MinecraftServerManager.Services
                 {
                     status = "[已过期] ";
                 }
-                listBox.Items.Add($"{status}{entry.PlayerName} - {entry.Reason} ({expired})");
+                listBox.Items.Add($"{status}{entry.PlayerName} - {entry.Reason} ({expiry})");
             }
         }
     }

@@ -37,7 +37,7 @@ namespace MinecraftServerManager.Services
                 // Bytes to MB; for example 6442450944 bytes -> 6144 MB -> 6.0 GB.
                 var workingSet = _serverService.WorkingSet / 1048576.0;
                 var usedGB = workingSet / 1024.0;
-                var privateBytes = _serverService.PrivateMemory / 1048576.0;
+                var privateMB = _serverService.PrivateMemoryMB;
 
                 // With an 8 GB limit, a warning starts above 6.4 GB and the critical branch starts
                 // above 7.6 GB.
@@ -48,7 +48,7 @@ namespace MinecraftServerManager.Services
                     Directory.CreateDirectory(warningDir);
                     var warningFile = Path.Combine(warningDir, DateTime.Now.ToString("yyyy-MM-dd") + ".log");
 
-                    var msg = $"[{DateTime.Now:HH:mm:ss}] 内存警告 #{_warningCount}: 已用{workingSet:F1}MB / 私有{privateBytes:F1}MB (阈值{_maxMemoryGB}GB的{usedGB / _maxMemoryGB * 100:F0}%)";
+                    var msg = $"[{DateTime.Now:HH:mm:ss}] 内存警告 #{_warningCount}: 已用{workingSet:F1}MB / 私有{privateMB:F1}MB (阈值{_maxMemoryGB}GB的{usedGB / _maxMemoryGB * 100:F0}%)";
                     File.AppendAllText(warningFile, msg + "\n");
                     Logger.Warn(msg);
 

@@ -135,24 +135,24 @@ namespace MinecraftServerManager.Services
                 // parsing.
                 response = Regex.Replace(response, "\u00a7[0-9a-fk-or]", "").Trim();
 
-                int playersListKeyword = -1;
+                int colonIndex = -1;
                 if (response.Contains("online:"))
                 {
                     // Adds 6, the length of "online" without its colon, so the +1 below starts
                     // just after the colon.
-                    playersListKeyword = response.LastIndexOf("online:") + 6;
+                    colonIndex = response.LastIndexOf("online:") + 6;
                 }
                 else if (response.Contains(":"))
                 {
                     int lastColon = response.LastIndexOf(':');
                     // A colon at the very end means an empty list, so no index is kept.
                     if (lastColon < response.Length - 1)
-                        playersListKeyword = lastColon;
+                        colonIndex = lastColon;
                 }
 
-                if (playersListKeyword >= 0 && playersListKeyword < response.Length)
+                if (colonIndex >= 0 && colonIndex < response.Length)
                 {
-                    string playersList = response.Substring(playersListKeyword + 1).Trim();
+                    string playersList = response.Substring(colonIndex + 1).Trim();
                     if (!string.IsNullOrEmpty(playersList) && playersList != "0" && playersList != "0 ")
                     {
                         string[] playerNames = playersList.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);

@@ -140,23 +140,23 @@ namespace MinecraftServerManager.Services
             Directory.CreateDirectory(logDir);
             
             // NeoForge 1.20.2+ 使用 @user_jvm_args.txt + @win_args.txt
-            string jvmFiles;
+            string arguments;
             // FindServerJar returns either a real jar path or this prefix followed by a NeoForge
             // version folder; the prefix selects the argument-file launch in place of -jar.
             if (serverJar.StartsWith("NEOFORGE:"))
             {
                 var neoforgeVersion = serverJar.Replace("NEOFORGE:", "");
-                jvmFiles = _jvmArgs + " -Dfile.encoding=UTF-8 -Dsun.jnu.encoding=UTF-8 -Dlog.path=\"" + logDir + "\" @user_jvm_args.txt @libraries/net/neoforged/neoforge/" + neoforgeVersion + "/win_args.txt nogui";
+                arguments = _jvmArgs + " -Dfile.encoding=UTF-8 -Dsun.jnu.encoding=UTF-8 -Dlog.path=\"" + logDir + "\" @user_jvm_args.txt @libraries/net/neoforged/neoforge/" + neoforgeVersion + "/win_args.txt nogui";
             }
             else
             {
-                jvmFiles = _jvmArgs + " -Dfile.encoding=UTF-8 -Dsun.jnu.encoding=UTF-8 -Dlog.path=\"" + logDir + "\" -jar \"" + serverJar + "\" nogui";
+                arguments = _jvmArgs + " -Dfile.encoding=UTF-8 -Dsun.jnu.encoding=UTF-8 -Dlog.path=\"" + logDir + "\" -jar \"" + serverJar + "\" nogui";
             }
             
             var psi = new ProcessStartInfo
             {
                 FileName = _javaPath,
-                Arguments = jvmFiles,
+                Arguments = arguments,
                 WorkingDirectory = _modpackPath,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
