@@ -576,7 +576,4 @@ namespace MinecraftServerManager.Services
     }
 
     public class BackupEntry { public string FileName; public string Created; }
-    public class WhitelistPlayer { public string Name; }
-    public class BanEntry { public string PlayerName; public string Reason; public string Expires; }
-    public class ModInfo { public string FileName; public bool IsEnabled; }
 }
