@@ -147,7 +147,7 @@ namespace MinecraftServerManager.Services
             var report = new StringBuilder();
             report.AppendLine($"<h1>服务器分析报告</h1><p>生成时间: {DateTime.Now:yyyy-MM-dd HH:mm:ss}</p><hr>");
 
-            // ---- 1. 收集日志 ----
+            // ---- 收集日志 ----
             var logSummary = new StringBuilder();
 
             if (_includeServerLogs)
@@ -172,7 +172,7 @@ namespace MinecraftServerManager.Services
 
             var logText = logSummary.ToString();
 
-            // ---- 2. AI分析 ----
+            // ---- AI分析 ----
             if (string.IsNullOrWhiteSpace(logText) || logText.Length < 20)
             {
                 // 检测服务器是否运行中
@@ -262,12 +262,12 @@ namespace MinecraftServerManager.Services
                 }
             }
 
-            // ---- 4. 状态信息 ----
+            // ---- 状态信息 ----
             report.AppendLine("<hr>");
             report.AppendLine("<h2>系统状态</h2>");
             report.AppendLine($"<p>磁盘剩余空间: {GetDiskFreeSpace()} MB | 运行时长: {GetSoftwareUptime()}</p>");
 
-            // ---- 3. 发送邮件 ----
+            // ---- 发送邮件 ----
             var body = $"<html><head><style>body{{font-family:'Microsoft YaHei',sans-serif;font-size:14px;}}h1{{color:#2196F3;}}h2{{color:#333;border-bottom:2px solid #2196F3;padding-bottom:5px;}}hr{{border:1px solid #eee;}}</style></head><body>{report}<hr><p style='color:#999;font-size:11px;'>此报告由Minecraft服务器管理工具自动生成并发送。</p></body></html>";
 
             // 确保邮件配置已加载
@@ -375,9 +375,9 @@ namespace MinecraftServerManager.Services
             try
             {
                 var logDir = Path.Combine(App.AppDirectory, "Software-Log");
-// Only today's log file is read. A run just after midnight sees the new day's file, which may be
-// nearly empty.
-var logPath = Path.Combine(logDir, $"{DateTime.Now:yyyy-MM-dd}.log");
+                // Only today's log file is read. A run just after midnight sees the new day's file,
+                // which may be nearly empty.
+                var logPath = Path.Combine(logDir, $"{DateTime.Now:yyyy-MM-dd}.log");
                 if (!File.Exists(logPath)) return null;
 
                 // 读取日志，只分析最后300行

@@ -460,9 +460,7 @@ namespace MinecraftServerManager.Utils
             long fileSize;
             // If the size field does not parse, FileSize stays 0 and no data is read for the
             // entry.
-            if (TryParseOctal(Encoding.ASCII.GetString(buffer, 124, 12).TrimEnd(
-
-            '\0', ' '), out fileSize))
+            if (TryParseOctal(Encoding.ASCII.GetString(buffer, 124, 12).TrimEnd('\0', ' '), out fileSize))
             {
                 header.FileSize = fileSize;
             }
